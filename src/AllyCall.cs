@@ -36,6 +36,13 @@ namespace ShadowsOfMidgard
         static int _alliesReached;
         static int _exemptSkipped;
 
+        /// <summary>EnableCallForHelp: OFF = no creature ever calls for help.</summary>
+        public static bool Enabled => SOMConfig.Active.EnableCallForHelp;
+
+        // Another species' answer is rolled once per bystander and kept this long.
+        public const float OtherSpeciesRollSeconds = 60f;
+        static readonly Dictionary<int, (float Until, bool Answers)> _rolls = new Dictionary<int, (float Until, bool Answers)>();
+
         public static int PendingCount => _count;
         public static int AlliesReached => _alliesReached;
 
@@ -295,6 +302,12 @@ namespace ShadowsOfMidgard
                 return false;
             }
 
+            // The caller's own kind always answers; another species only when its roll passed.
+            if (!Kin.SameFamily(callerAi.m_character, ch) && !OtherSpeciesAnswers(other, now))
+            {
+                return false;
+            }
+
             if (StealthExemption.IsExempt(other))
             {
                 _exemptSkipped += 1;
@@ -312,6 +325,37 @@ namespace ShadowsOfMidgard
             }
 
             return true;
+        }
+
+        static bool OtherSpeciesAnswers(BaseAI other, float now)
+        {
+            int key = other.GetInstanceID();
+            if (!_rolls.TryGetValue(key, out var roll) || now >= roll.Until)
+            {
+                roll = (now + OtherSpeciesRollSeconds, UnityEngine.Random.value * 100f < SOMConfig.Active.OtherSpeciesCallChance);
+                _rolls[key] = roll;
+            }
+            return roll.Answers;
+        }
+
+        /// <summary>
+        /// The census: the caller's own kind within the call radius, alive and not its enemy.
+        /// </summary>
+        public static int CountAllies(CreatureState cs)
+        {
+            if (cs == null || cs.Ai == null || cs.Creature == null) return 0;
+            Vector3 origin = cs.Tf.position;
+            float radiusSq = GroupEvaluator.NEARBY_ALLY_RADIUS * GroupEvaluator.NEARBY_ALLY_RADIUS;
+            int allies = 0;
+            for (int i = 0; i < CreatureRegistry.Count; i++)
+            {
+                CreatureState other = CreatureRegistry.At(i);
+                if (other == null || other == cs || !other.Alive) continue;
+                Character ch = other.Creature;
+                if (ch == null || cs.Ai.IsEnemy(ch) || !Kin.SameFamily(cs.Creature, ch)) continue;
+                if ((other.Tf.position - origin).sqrMagnitude <= radiusSq) allies++;
+            }
+            return allies;
         }
 
         static List<BaseAI> TryRoster()
@@ -374,6 +418,7 @@ namespace ShadowsOfMidgard
             // Negative infinity lets the first overflow after a clear warn at once.
             _lastOverflowWarning = float.NegativeInfinity;
             _rosterFailed = false;
+            _rolls.Clear();
         }
 
         public static string DebugSummary()

@@ -294,9 +294,9 @@ namespace ShadowsOfMidgard
             // there; with zero, which means never seen, it scans instead.
             AIBehaviorAction action =
                 flee                                  ? AIBehaviorAction.StrategicRetreat :
-                state == VanillaAlertness.Suspicious  ? (lastKnown != Vector3.zero ? AIBehaviorAction.MovingToKnown
-                                                                                   : AIBehaviorAction.Scanning) :
-                state == VanillaAlertness.Alerted     ? (canSense ? AIBehaviorAction.Search : AIBehaviorAction.MovingToKnown) :
+                state == VanillaAlertness.Suspicious  ? (lastKnown != Vector3.zero ? AIBehaviorAction.Investigate
+                                                                                   : AIBehaviorAction.Search) :
+                state == VanillaAlertness.Alerted     ? (canSense ? AIBehaviorAction.Search : AIBehaviorAction.Investigate) :
                 state == VanillaAlertness.Engaged     ? AIBehaviorAction.Attack :
                                                         AIBehaviorAction.Idle;
             TargetPriority prio;
@@ -359,7 +359,7 @@ namespace ShadowsOfMidgard
             d.SelfHealthPercent   = selfNorm;
 
             // 15. Flee reason.
-            d.CurrentFleeReason   = flee ? FleeReason.Pragmatic : FleeReason.None;
+            d.CurrentFleeReason   = flee ? FleeReason.StrategicRetreat : FleeReason.None;
 
             // 16. Flee trigger threshold, normalised.
             d.FleeStartHealth     = 1f;

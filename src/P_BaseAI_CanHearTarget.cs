@@ -20,7 +20,7 @@ namespace ShadowsOfMidgard
                 if (!SenseGate.TryResolve(__instance, target, out var cs, out int idx)) return true;
 
                 SenseOpinion op = SenseGate.Hearing(in cs.Tracks.At(idx), UnityEngine.Time.time);
-                if (op == SenseOpinion.Defer) return true;
+                if (op == SenseOpinion.None) return true;
 
                 // __result is set only on a definite opinion; Defer runs the vanilla body.
                 __result = (op == SenseOpinion.Yes);

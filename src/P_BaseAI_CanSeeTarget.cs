@@ -20,7 +20,7 @@ namespace ShadowsOfMidgard
 
                 // Sight takes the creature's mist vision into account; hearing does not.
                 SenseOpinion op = SenseGate.Sight(in cs.Tracks.At(idx), UnityEngine.Time.time, SenseGate.MistVisionOf(cs));
-                if (op == SenseOpinion.Defer) return true;
+                if (op == SenseOpinion.None) return true;
 
                 // Returning false skips vanilla's own line-of-sight check, so SoM's verdict is
                 // final.

@@ -19,7 +19,7 @@ namespace ShadowsOfMidgard
 
                 // Sense takes both the track and mist vision; Defer falls back to vanilla.
                 SenseOpinion op = SenseGate.Sense(in cs.Tracks.At(idx), UnityEngine.Time.time, SenseGate.MistVisionOf(cs));
-                if (op == SenseOpinion.Defer) return true;
+                if (op == SenseOpinion.None) return true;
 
                 __result = (op == SenseOpinion.Yes);
                 return false;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -11,70 +12,38 @@ using UnityEngine.UI;
 
 namespace ShadowsOfMidgard
 {
-    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI), new[] { typeof(float) })]
-    internal static class P_MonsterAI_UpdateAI
+    /// <summary>
+    /// The plugin the loader creates. Awake binds the settings, probes the game and installs the
+    /// patch layer; every frame drives one scheduler tick; OnDestroy shuts everything down.
+    /// </summary>
+    [BepInPlugin(PatchInstaller.HarmonyId, "Shadows of Midgard", Version)]
+    public class ShadowsOfMidgard : BaseUnityPlugin
     {
-        private static readonly StealthDecision _scratch = new StealthDecision();
+        public const string Version = "2.1.1";
 
-        // Low priority among postfixes; runs after vanilla UpdateAI.
-        [HarmonyPostfix, HarmonyPriority(Priority.Low)]
-        private static void Postfix(MonsterAI __instance, float dt)
+        /// <summary>Null until Awake.</summary>
+        public static ManualLogSource Log;
+
+        private void Awake()
         {
-            try
-            {
-                if (!Runtime.Perceiving) return;
-                if (__instance == null) return;
+            Log = Logger;
+            SOMConfig.Init(Config);
+            ProfileTable.FlushDeferredLog();
+            SoMKeys.AssertNoVanillaCollision();
+            // The probe must run before the installer, which degrades without its table.
+            VanillaBind.Probe();
+            PatchInstaller.Install();
+        }
 
-                // Only creatures with a registered state are adjusted. An unregistered AI is left
-                // entirely to vanilla.
-                if (!CreatureRegistry.TryGet(__instance, out CreatureState cs) || cs == null) return;
+        private void Update()
+        {
+            Scheduler.Tick();
+        }
 
-                // A creature outside the mod's reach exerts no adjustment; vanilla stays
-                // in charge of it.
-                if (!cs.Drivable)
-                {
-                    // The intent is invalidated so a decision from before the creature left the
-                    // mod's reach cannot be replayed if it comes back.
-                    cs.Intent.Invalidate();
-                    return;
-                }
-
-                if (StealthExemption.IsExempt(__instance))
-                {
-                    cs.Intent.Invalidate();
-                    return;
-                }
-
-                Character self = cs.Creature;
-                // Dead or tamed creatures return without invalidating their intent.
-                if (self == null || self.IsDead() || self.IsTamed()) return;
-
-                // Sleepers have nothing to decide.
-                if (__instance.IsSleeping()) return;
-
-                ref StealthIntent intent = ref cs.Intent;
-                float now = Time.time;
-
-                // The hot path: consume the intent the sensing tick produced. No detection
-                // work runs here. A decision that is no longer fresh is dropped and vanilla
-                // is left in charge.
-                if (!intent.IsFresh(now))
-                {
-                    intent.Invalidate();
-                    return;
-                }
-
-                PlayerProfile profile = null;
-                PlayerRegistry.TryGet(intent.PlayerId, out profile);
-
-                // One shared scratch decision is reused by every creature, so it is reset before
-                // each rehydrate. This relies on postfixes running on a single thread.
-                _scratch.Reset();
-                intent.RehydrateInto(_scratch);
-                BehaviorSystem.Apply(cs, in profile, _scratch, dt, now);
-            }
-            catch (Exception ex)
-            { Runtime.ReportFault(nameof(P_MonsterAI_UpdateAI), ex); }
+        private void OnDestroy()
+        {
+            Scheduler.Shutdown();
+            PatchInstaller.Uninstall();
         }
     }
 
@@ -170,6 +139,48 @@ namespace ShadowsOfMidgard
             AIProfile profile = string.IsNullOrEmpty(cs.DirProfile)
                 ? ProfileTable.Default : ProfileTable.Get(cs.DirProfile);
             return live || (profile != null && profile.MistVision);
+        }
+    }
+
+    // Per-player visibility shared by every observing creature: light, movement and armour
+    // raise it; shade, grass, weather and fog lower it.
+    public static class VisibilitySystem
+    {
+        // A still, bare player in pitch dark and in the open is half visible.
+        private const float BaseVisibility = 0.5f;
+
+        public static void Update(PlayerProfile profile, float now)
+        {
+            if (profile == null) return;
+            StealthConfigModel cfg = SOMConfig.Active;
+            Player player = profile.Player;
+            if (!cfg.EnableVisibilitySystem || player == null || !profile.PoseValid)
+            {
+                // Neutral: fully visible, no components, the same as ResetSenses.
+                profile.SetVisibility(1f, 0f, 0f, 0f, 0f, 0f, 0f);
+                return;
+            }
+
+            // Ambient light runs 0..2, so full daylight is 2.
+            float light = cfg.LightPenalty * EnvironmentUtils.GetAmbientLight() * 0.5f;
+            float shadow = InShade(profile.Position + Vector3.up) ? cfg.ShadowBonus : 0f;
+            // Grass lowers visibility only while crouching in it.
+            float grass = 0f;
+            if (profile.IsCrouching && VegetationSampler.TryGetCover(profile, now, out int grassHits, out _) && grassHits > 0)
+                grass = cfg.GrassBonus;
+            float weather = (EnvironmentUtils.IsRaining() || EnvironmentUtils.IsSnowing() ? cfg.WeatherVisReduction : 0f)
+                + cfg.FogVisReduction * EnvironmentUtils.GetFogDensity();
+            float movement = cfg.MovementPenalty * SensingMath.SpeedFactor(profile.Speed);
+            float armor = cfg.ArmorVisibility * ArmorUtils.GetTotalStealthPenalty(player);
+
+            float visibility = Mathf.Clamp01(BaseVisibility + light - shadow - grass - weather + movement + armor);
+            profile.SetVisibility(visibility, light, shadow, grass, weather, movement, armor);
+        }
+
+        // Shade: the sky is blocked, or something that casts a shadow stands overhead.
+        private static bool InShade(Vector3 point)
+        {
+            return !RaycastUtils.SkyVisible(point) || Physics.Raycast(point, Vector3.up, 50f, LayerMasks.Shadow);
         }
     }
 
@@ -421,7 +432,7 @@ namespace ShadowsOfMidgard
         {
             sample = default(LosSample);
             if (cs == null || !cs.Alive || p == null || !p.PoseValid
-                || p.AimRule == LosAimPoint.MalformedResult)
+                || p.AimRule == LosAimPoint.None)
             {
                 // Nothing is asserted here. The row is forced to no-LoS and stamped, so the next
                 // alerted call reuses "no LoS" for one interval rather than a stale positive.
@@ -448,7 +459,7 @@ namespace ShadowsOfMidgard
                 float interval = SOMConfig.Active.AlertedLosRecheckInterval;
                 // Caching applies only at Alerted and above. Calm and suspicious rows always cast,
                 // so a player slipping into cover is noticed on the next evaluation.
-                bool cacheEligible = (int)trk.State >= (int)StealthState.Alerted;
+                bool cacheEligible = (int)trk.State >= (int)VanillaAlertness.Alerted;
                 float age = now - trk.LastLosCheckTime;
                 // The window is half-open and must not go backwards. With an interval of 0.5 s and
                 // a check at t=10.0, a call at 10.3 reuses HadLos and a call at 10.5 casts again.
@@ -494,7 +505,7 @@ namespace ShadowsOfMidgard
 
             // A malformed aim returns with Clear false and Cast false. It is marked assertable
             // only because a negative may always be asserted.
-            if (aim == LosAimPoint.MalformedResult)
+            if (aim == LosAimPoint.None)
             {
                 // No usable aim point: nothing is cast and nothing is asserted.
                 s.PositiveAssertable = true;
@@ -595,7 +606,7 @@ namespace ShadowsOfMidgard
 
             // Cone. Only outside alert: a player outside the vision cone is seen at a tenth
             // of the visibility at most, less the further behind the observer they stand.
-            if ((int)trk.State < (int)StealthState.Alerted)
+            if ((int)trk.State < (int)VanillaAlertness.Alerted)
             {
                 Vector3 toPlayer = p.Position - origin;
                 // When the player stands on the observer's position, the direction falls back to
@@ -705,7 +716,7 @@ namespace ShadowsOfMidgard
         {
             // Close quarters is consulted only at Engaged and above, so calm, suspicious and
             // merely alerted creatures rely on the visibility model alone.
-            if ((int)trk.State < (int)StealthState.Engaged) return false;
+            if ((int)trk.State < (int)VanillaAlertness.Engaged) return false;
             float range = cfg.CloseQuartersRange;
             // The negated comparison also rejects a NaN range.
             if (!(range > 0f)) return false;

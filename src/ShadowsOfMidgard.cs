@@ -314,7 +314,7 @@ namespace ShadowsOfMidgard
             // 64 players.
             Binder.I(file, Sync, "8 - Detection Ranges", "MaxTrackedPlayersPerCreature", 10, 1, 64,
                 "How many players one creature remembers at once. Each tracked player costs a little CPU and a little network per creature, so this is the main cost lever on a busy server - but it is synced, not local, because dropping a track changes what the creature perceives and the owning client simulates.",
-                v => cfg.MaxTrackedPlayersPerCreature = v);
+                v => { cfg.MaxTrackedPlayersPerCreature = v; TrackTable.SetConfiguredCapacity(v); });
 
             // ---- Sneak speed (ported from SNEAKer) ------------------------
             Binder.B(file, Sync, "10 - Sneak Speed", "SkillScaledSneakSpeed", true,
@@ -384,7 +384,7 @@ namespace ShadowsOfMidgard
         public static readonly ConfigSync Sync =
             new ConfigSync("weldevex.shadowsofmidgard") {
                 DisplayName = "Shadows of Midgard",
-                CurrentVersion = "2.1.1",
+                CurrentVersion = ShadowsOfMidgard.Version,
                 MinimumRequiredVersion = MinimumRequiredVersion,
                 ModRequired = true,
             };

@@ -206,10 +206,10 @@ namespace ShadowsOfMidgard
 
             int jogLoad = code.FindIndex(c => c.LoadsField(jogField));
             // The first local store at or after the m_speed read is taken as the jog store.
-            int jogStore = code.FindIndex(jogLoad, c => c.IsStloc());
+            int jogStore = code.FindIndex(jogLoad, IsLocalStore);
             int testAt = code.FindIndex(c => c.Calls(encumbered));
             // The sneak store is the first local store at or after the IsEncumbered call.
-            int storeAt = testAt < 0 ? -1 : code.FindIndex(testAt, c => c.IsStloc());
+            int storeAt = testAt < 0 ? -1 : code.FindIndex(testAt, IsLocalStore);
             // It must lie within 12 instructions of the test; farther away, it is refused rather
             // than guessed at.
             if (testAt < 0 || storeAt < 0 || storeAt - testAt > 12)
@@ -236,6 +236,15 @@ namespace ShadowsOfMidgard
             });
             why = null;
             return true;
+        }
+
+        // Any form of stloc. Harmony's IsStloc takes a LocalBuilder, a type the netstandard
+        // build of mscorlib does not carry.
+        private static bool IsLocalStore(CodeInstruction c)
+        {
+            OpCode op = c.opcode;
+            return op == OpCodes.Stloc || op == OpCodes.Stloc_S || op == OpCodes.Stloc_0
+                || op == OpCodes.Stloc_1 || op == OpCodes.Stloc_2 || op == OpCodes.Stloc_3;
         }
     }
 
@@ -293,7 +302,7 @@ namespace ShadowsOfMidgard
                 // A stale positive reading may not hold a swing back.
                 if (!Budget.PositiveIsTrustworthy(in trk, UnityEngine.Time.time)) return true;
                 // At Alerted or any later state the swing is allowed.
-                if ((int)trk.State >= (int)PerceptionState.Alerted) return true;
+                if ((int)trk.State >= (int)VanillaAlertness.Alerted) return true;
 
                 StealthDebugger.LogCombatBlock(cs.Creature, "track below Alerted");
                 // The only veto: measured, trustworthy, and below Alerted.

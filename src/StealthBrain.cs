@@ -179,7 +179,7 @@ namespace ShadowsOfMidgard
         ///   1. Flee                                     -> AIBehaviorAction.StrategicRetreat / Flee
         ///   2. Give up, or state Unaware                -> AIBehaviorAction.Idle
         ///   3. State Suspicious                         -> AIBehaviorAction.Search / Investigate
-        ///   4. State Alerted, target sensed             -> AIBehaviorAction.Chase
+        ///   4. State Alerted, target sensed             -> AIBehaviorAction.Pursue
         ///   5. State Alerted, target not sensed         -> AIBehaviorAction.Search
         ///   6. State Engaged                            -> AIBehaviorAction.Attack
         ///   7. Default                                  -> AIBehaviorAction.Idle
@@ -209,7 +209,7 @@ namespace ShadowsOfMidgard
             }
             else if (d.State == VanillaAlertness.Alerted)
             {
-                chosen = d.CanSense ? AIBehaviorAction.Chase : AIBehaviorAction.Search;
+                chosen = d.CanSense ? AIBehaviorAction.Pursue : AIBehaviorAction.Search;
             }
             else if (d.State == VanillaAlertness.Engaged)
             {

@@ -139,8 +139,8 @@ public static class StealthMetrics
                            && trk.State >= VanillaAlertness.Alerted;
         // A jump straight from below Alerted to Attacking counts as both an alert and an
         // engagement.
-        bool risingEngage = wasState < VanillaAlertness.Attacking
-                            && trk.State >= VanillaAlertness.Attacking;
+        bool risingEngage = wasState < VanillaAlertness.Engaged
+                            && trk.State >= VanillaAlertness.Engaged;
         if (!(risingSee || risingHear || risingAlert || risingEngage))
         {
             return;
