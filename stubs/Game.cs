@@ -353,7 +353,6 @@ public class Character : MonoBehaviour
             m_eye.SetParent(transform);
             m_eye.localPosition = new Vector3(0f, m_collider != null ? m_collider.height * 0.85f : 1.6f, 0f);
         }
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
     }
 
     protected virtual void Update()
@@ -438,7 +437,6 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 
-    public long m_playerID;
     public string m_playerName = "";
     public float m_maxCarryWeight = 300f;
     public bool m_debugFly;
@@ -450,7 +448,6 @@ public class Player : Humanoid
         base.Awake();
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>();
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
         s_players.Add(this);
     }
 
@@ -465,6 +462,12 @@ public class Player : Humanoid
     public void OnSpawned(bool spawnValkyrie)
     {
         if (m_nview != null && m_nview.IsOwner()) m_localPlayer = this;
+    }
+
+    public void SetPlayerID(long playerID, string name)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+        m_playerName = name;
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -563,13 +566,11 @@ public class BaseAI : MonoBehaviour
     public bool IsSleeping() => m_sleeping;
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
 
-    /// <summary>Players and monsters are enemies; animals fight nobody but players; one faction never fights itself.</summary>
+    /// <summary>Creatures are the enemies of players, and of nothing else; a tamed one sides with players.</summary>
     public static bool IsEnemy(Character a, Character b)
     {
-        if (a == null || b == null || a == b || a.m_faction == b.m_faction) return false;
-        if (a.IsTamed() || b.IsTamed()) return !(a.IsPlayer() || b.IsPlayer());
-        if (a.IsPlayer() || b.IsPlayer()) return true;
-        return a.m_faction != Character.Faction.AnimalsVeg && b.m_faction != Character.Faction.AnimalsVeg;
+        if (a == null || b == null || a == b || a.IsPlayer() == b.IsPlayer()) return false;
+        return !(a.IsTamed() || b.IsTamed());
     }
 
     /// <summary>The nearest enemy this creature can sense.</summary>
