@@ -71,6 +71,7 @@ namespace ShadowsOfMidgard
                 Apply(typeof(P_AnimalAI_UpdateAI));
                 Apply(typeof(P_Humanoid_StartAttack));
                 Apply(typeof(P_Character_SetMoveDir));
+                Apply(typeof(P_Character_UpdateWalking));
 
                 Apply(typeof(P_BaseAI_Awake));
                 Apply(typeof(P_BaseAI_OnDestroy));

@@ -607,6 +607,7 @@ namespace ShadowsOfMidgard
             try { Pools.Reset(); } catch (Exception ex) { ReportOnce("Scheduler.Shutdown.Pools", ex); }
             try { StealthMetrics.Clear(); } catch (Exception ex) { ReportOnce("Scheduler.Shutdown.StealthMetrics", ex); }
             try { MetricsExport.Clear(); } catch (Exception ex) { ReportOnce("Scheduler.Shutdown.MetricsExport", ex); }
+            try { SneakSpeed.Clear(); } catch (Exception ex) { ReportOnce("Scheduler.Shutdown.SneakSpeed", ex); }
 
             // The budget reset runs without a guard.
             Budget.Reset();

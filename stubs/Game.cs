@@ -360,14 +360,17 @@ public class Character : MonoBehaviour
         if (m_nview != null && m_nview.IsOwner() && !IsDead()) UpdateWalking(Time.deltaTime);
     }
 
-    /// <summary>Picks this frame's speed from the gait and moves along the move direction.</summary>
+    /// <summary>
+    /// Picks this frame's speed from the gait (crouching, or carrying too much, slows to the sneak
+    /// speed) and moves along the move direction.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateWalking(float dt)
     {
         float speed = m_speed;
         if (m_run) speed = m_runSpeed;
         if (m_walk) speed = m_walkSpeed;
-        if (IsCrouching() && !IsEncumbered()) speed = m_crouchSpeed;
+        if (IsCrouching() || IsEncumbered()) speed = m_crouchSpeed;
         Vector3 dir = m_moveDir.magnitude > 1f ? m_moveDir.normalized : m_moveDir;
         m_currentVel = dir * speed;
         transform.position += m_currentVel * dt;
