@@ -69,7 +69,7 @@ namespace ShadowsOfMidgard.Tests
         }
 
         [Fact]
-        public void WhileSnEAKerIsOnTheBonusStepsAsideUnlessToldNotTo()
+        public void WhileSneakerIsOnTheBonusStepsAsideUnlessToldNotTo()
         {
             Sneaker sneaker = Chainloader.Load<Sneaker>(new GameObject("SNEAKer"));
             try
