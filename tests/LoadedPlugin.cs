@@ -74,7 +74,7 @@ namespace ShadowsOfMidgard.Tests
         {
             ManualLogSource.Logged -= _log;
             W.CloseWorld();
-            foreach (Action a in _restore) a();
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
         }
     }
 }
