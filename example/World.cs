@@ -29,7 +29,7 @@ namespace ShadowsOfMidgard.Example
             return w;
         }
 
-        /// <summary>The world around the player: network, scene, items, one Meadows tile and clear noon weather.</summary>
+        /// <summary>The world around the player: network, scene, items, one Meadows tile, clear noon weather, the game's HUD and its menu.</summary>
         public World Open()
         {
             Net = new GameObject("_NetworkRoot").AddComponent<ZNet>();
@@ -41,6 +41,8 @@ namespace ShadowsOfMidgard.Example
             new GameObject("Heightmap").AddComponent<Heightmap>().m_width = 1000f;
             Env = new GameObject("_EnvMan").AddComponent<EnvMan>();
             Weather("Clear", 2f, 0.001f);
+            new GameObject("IngameGui", typeof(RectTransform), typeof(Canvas)).AddComponent<Hud>();
+            new GameObject("Menu").AddComponent<Menu>();
             return this;
         }
 

@@ -14,7 +14,8 @@ namespace ShadowsOfMidgard
 {
     /// <summary>
     /// The plugin the loader creates. Awake binds the settings, probes the game and installs the
-    /// patch layer; every frame drives one scheduler tick; OnDestroy shuts everything down.
+    /// patch layer; every frame drives one scheduler tick and the stealth HUD; OnDestroy shuts
+    /// everything down.
     /// </summary>
     [BepInPlugin(PatchInstaller.HarmonyId, "Shadows of Midgard", Version)]
     public class ShadowsOfMidgard : BaseUnityPlugin
@@ -38,10 +39,13 @@ namespace ShadowsOfMidgard
         private void Update()
         {
             Scheduler.Tick();
+            // After the tick, so the HUD shows this frame's tracks and noise.
+            Runtime.Guard("StealthHud.Tick", StealthHud.Tick);
         }
 
         private void OnDestroy()
         {
+            StealthHud.Remove();
             Scheduler.Shutdown();
             PatchInstaller.Uninstall();
         }

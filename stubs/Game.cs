@@ -704,3 +704,33 @@ public class AnimalAI : BaseAI
         return true;
     }
 }
+
+/// <summary>The game's in-world HUD: everything it shows hangs under m_rootObject.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+
+    private void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform);
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+/// <summary>The in-game menu. The game frees the mouse cursor while it is open.</summary>
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    private bool m_visible;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void Show() { m_visible = true; }
+    public void Hide() { m_visible = false; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}

@@ -68,6 +68,7 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
@@ -240,13 +241,15 @@ namespace UnityEngine
         private bool _active = true;
 
         public GameObject() : this("GameObject") { }
-        public GameObject(string name)
+        /// <summary>A RectTransform among the components takes the place of the plain Transform, as in the engine.</summary>
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            transform = new Transform();
+            transform = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
             transform.Attach(this);
             _components.Add(transform);
             All.Add(this);
+            foreach (Type t in components) if (t != typeof(RectTransform)) AddComponent(t);
         }
 
         public Transform transform { get; }
@@ -395,7 +398,34 @@ namespace UnityEngine
 
     public class Animator : Behaviour { }
 
-    public class Sprite : Object { }
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+
+    public class Texture2D : Object
+    {
+        /// <summary>The engine's shared plain white texture.</summary>
+        public static Texture2D whiteTexture { get; } = new Texture2D();
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        /// <summary>A sprite showing <paramref name="rect"/> of the texture.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    }
+
+    /// <summary>A transform laid out in its parent's rectangle: anchors (fractions of the parent), size, and the offset from the anchors.</summary>
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Vector2 anchoredPosition { get; set; }
+    }
 
     public class MonoBehaviour : Behaviour
     {
