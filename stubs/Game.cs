@@ -1,5 +1,5 @@
 // Stand-in for the game itself (its types live in the global namespace): characters, players,
-// creature AIs, items, weather, biomes and the network objects, with plain vanilla bodies.
+// creature AIs, items, weather, biomes, the network objects, the HUD and its menu, with plain vanilla bodies.
 // Not the game: creatures sense, chase, attack and flee in the simplest way that still lets the
 // mod's patches act on real calls. The methods the mod patches are kept out of line.
 using System;
