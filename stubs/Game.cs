@@ -1,5 +1,5 @@
 // Stand-in for the game itself (its types live in the global namespace): characters, players,
-// creature AIs, items, weather, biomes and the network objects, with plain vanilla bodies.
+// creature AIs, items, weather, biomes, the network objects, the HUD and its menu, with plain vanilla bodies.
 // Not the game: creatures sense, chase, attack and flee in the simplest way that still lets the
 // mod's patches act on real calls. The methods the mod patches are kept out of line.
 using System;
@@ -706,4 +706,34 @@ public class AnimalAI : BaseAI
         Flee(dt, m_target.transform.position);
         return true;
     }
+}
+
+/// <summary>The game's in-world HUD: everything it shows hangs under m_rootObject.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+
+    private void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform);
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+/// <summary>The in-game menu. The game frees the mouse cursor while it is open.</summary>
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    private bool m_visible;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void Show() { m_visible = true; }
+    public void Hide() { m_visible = false; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
 }
