@@ -74,7 +74,8 @@ namespace ShadowsOfMidgard.Tests
         {
             ManualLogSource.Logged -= _log;
             W.CloseWorld();
-            foreach (Action a in _restore) a();
+            // Newest first, so an entry set twice in one test ends at its value from before the test.
+            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
         }
     }
 }
