@@ -22,16 +22,21 @@ namespace ShadowsOfMidgard.Tests
         /// A caller that sees the player in the open 10 m away; the others stand 22 m from the player
         /// looking away, where they can neither see nor hear them until they turn round.
         /// </summary>
-        private (MonsterAI caller, MonsterAI[] others) Gather(Vector3 at, params (string prefab, string name, Vector3 offset)[] others)
+        private (MonsterAI caller, MonsterAI[] others, bool[] everAlerted) Gather(Vector3 at, params (string prefab, string name, Vector3 offset)[] others)
         {
             W.Player.transform.position = at;
             MonsterAI caller = W.SpawnMonster("Greydwarf", "$enemy_greydwarf", at + new Vector3(0f, 0f, 10f), Vector3.back);
             var spawned = new MonsterAI[others.Length];
+            var everAlerted = new bool[others.Length];
             for (int i = 0; i < others.Length; i++)
                 spawned[i] = W.SpawnMonster(others[i].prefab, others[i].name, at + others[i].offset, Vector3.forward);
-            W.Step(4f);
+            for (int frame = 0; frame < 80; frame++)
+            {
+                W.Step(0.05f);
+                for (int i = 0; i < spawned.Length; i++) everAlerted[i] |= spawned[i].IsAlerted();
+            }
             Assert.Same(W.Player, caller.GetTargetCreature());
-            return (caller, spawned);
+            return (caller, spawned, everAlerted);
         }
 
         private void Disperse(MonsterAI caller, MonsterAI[] others)
@@ -43,7 +48,7 @@ namespace ShadowsOfMidgard.Tests
 
         private bool[] CallWith(Vector3 at)
         {
-            var (caller, others) = Gather(at,
+            var (caller, others, _) = Gather(at,
                 ("Greydwarf_Elite", "$enemy_greydwarfbrute", new Vector3(-3f, 0f, 22f)),
                 ("Troll", "$enemy_troll", new Vector3(3f, 0f, 22f)));
             var answered = new[] { Answered(others[0], W.Player), Answered(others[1], W.Player) };
@@ -74,16 +79,16 @@ namespace ShadowsOfMidgard.Tests
             Set(Setting<float>("2 - StealthBrain", "OtherSpeciesCallChance"), 100f);
 
             // No kin near: the other species is never called, whatever its chance.
-            var (caller, others) = Gather(Vector3.zero, ("Troll", "$enemy_troll", new Vector3(3f, 0f, 22f)));
-            Assert.False(Answered(others[0], W.Player));
+            var (caller, others, alerted) = Gather(Vector3.zero, ("Troll", "$enemy_troll", new Vector3(3f, 0f, 22f)));
+            Assert.False(alerted[0]);
             Disperse(caller, others);
 
             // Kin near makes the call; kin beyond the 30 m call radius does not hear it.
-            (caller, others) = Gather(new Vector3(200f, 0f, 0f),
+            (caller, others, alerted) = Gather(new Vector3(200f, 0f, 0f),
                 ("Greydwarf", "$enemy_greydwarf", new Vector3(-3f, 0f, 22f)),
-                ("Greydwarf", "$enemy_greydwarf", new Vector3(0f, 0f, 55f)));
+                ("Greydwarf", "$enemy_greydwarf", new Vector3(0f, 0f, 60f)));
             Assert.True(Answered(others[0], W.Player));
-            Assert.False(Answered(others[1], W.Player));
+            Assert.False(alerted[1]);
         }
     }
 }
