@@ -15,7 +15,10 @@ namespace ShadowsOfMidgard.Tests
         private ConfigEntry<T> Setting<T>(string section, string key)
             => (ConfigEntry<T>)Plugin.World.Plugin.Config[new ConfigDefinition(section, key)];
 
-        /// <summary>An ally that answered has turned on the player, noticed them and joined the fight.</summary>
+        /// <summary>
+        /// An ally that answered has joined the fight: the call alerted it and handed it the player,
+        /// which turned it round, and it then noticed the player itself and kept them as target.
+        /// </summary>
         private static bool Answered(MonsterAI ally, Player player) => ally.IsAlerted() && ally.GetTargetCreature() == player;
 
         /// <summary>
