@@ -67,6 +67,9 @@ namespace ShadowsOfMidgard
 
             if (cs.IsExempt) return false;
             if (StealthExemption.IsExempt(observer)) return false;
+            // A creature outside the mod's driver (an animal with DriveAnimals off, another
+            // peer's creature) is left to vanilla, whatever its table still holds.
+            if (!cs.Drivable) return false;
 
             // An id of 0 means an unregistered or non-player target and is never a valid row key.
             long playerId = PlayerRegistry.IdOf(target as Player);
