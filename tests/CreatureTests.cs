@@ -86,3 +86,13 @@ namespace ShadowsOfMidgard.Tests
         }
     }
 }
+
+namespace ShadowsOfMidgard.Tests
+{
+    internal static class Settings
+    {
+        /// <summary>A bound setting by section and key, for those the model holds without a static entry.</summary>
+        public static BepInEx.Configuration.ConfigEntry<T> Entry<T>(LoadedPlugin plugin, string section, string key)
+            => (BepInEx.Configuration.ConfigEntry<T>)plugin.World.Plugin.Config[new BepInEx.Configuration.ConfigDefinition(section, key)];
+    }
+}
