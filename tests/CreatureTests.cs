@@ -68,7 +68,7 @@ namespace ShadowsOfMidgard.Tests
             player.SetMoveDir(Vector3.right);
             W.Step(0.5f);
             Assert.True(p.IsCrouching);
-            Assert.Equal(player.m_crouchSpeed, p.Speed, 3f);
+            Assert.Equal(player.m_crouchSpeed, p.Speed, 1e-3f);
             // The pose is read once a frame, so it may trail the player by one frame's step.
             Assert.InRange(Vector3.Distance(player.transform.position, p.Position), 0f, 0.11f);
             Assert.Equal(LosAimPoint.Center, p.AimRule);

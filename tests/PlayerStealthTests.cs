@@ -51,7 +51,7 @@ namespace ShadowsOfMidgard.Tests
             Assert.True(p.VisMovement > 0f && p.Visibility > still);
             player.SetMoveDir(Vector3.zero);
             W.Step(0.1f);
-            Assert.Equal(still, p.Visibility, 4f);
+            Assert.Equal(still, p.Visibility, 1e-4f);
 
             W.Weather("Clear", 1f, 0.5f);
             W.Step(0.1f);
@@ -75,18 +75,23 @@ namespace ShadowsOfMidgard.Tests
             PlayerProfile p = PlayerRegistry.Get(player.GetPlayerID());
             Assert.Equal(0f, p.Hiding);
             Assert.Equal(SOMConfig.Active.BiomeCamo, p.CamoBiome);
-            Assert.Equal(SOMConfig.Active.ArmorCamo / 4f, p.CamoArmor, 4f);
-            Assert.Equal(p.CamoBiome + p.CamoArmor, p.Camo, 4f);
+            Assert.Equal(SOMConfig.Active.ArmorCamo / 4f, p.CamoArmor, 1e-4f);
+            Assert.Equal(p.CamoBiome + p.CamoArmor, p.Camo, 1e-4f);
 
-            W.Bush(Vector3.zero);
-            var grass = new GameObject("Grass_tall") { layer = LayerMask.NameToLayer("Default_small") };
-            grass.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 2f);
+            GameObject bush = W.Bush(Vector3.zero);
             player.SetCrouch(true);
             W.Step(0.5f);
             Assert.Equal(SOMConfig.Active.BushBonus, p.HideBush);
-            Assert.Equal(SOMConfig.Active.GrassBonus_Hiding, p.HideGrass);
+            Assert.Equal(0f, p.HideGrass + p.VisGrass);
             Assert.Equal(SOMConfig.Active.CrouchBonus, p.HideCrouch);
-            Assert.Equal(p.HideBush + p.HideGrass + p.HideCrouch, p.Hiding, 4f);
+            Assert.Equal(p.HideBush + p.HideCrouch, p.Hiding, 1e-4f);
+
+            Object.Destroy(bush);
+            var grass = new GameObject("Grass_tall") { layer = bush.layer };
+            grass.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 2f);
+            W.Step(0.5f);
+            Assert.Equal(0f, p.HideBush);
+            Assert.Equal(SOMConfig.Active.GrassBonus_Hiding, p.HideGrass);
             Assert.Equal(SOMConfig.Active.GrassBonus, p.VisGrass);
 
             // Off the Meadows tile there is no biome to blend into.

@@ -61,15 +61,19 @@ namespace ShadowsOfMidgard.Tests
         {
             Player player = W.SpawnPlayer(Vector3.zero);
             MonsterAI ai = W.SpawnMonster("Greydwarf", "$enemy_greydwarf", new Vector3(0f, 0f, 10f), Vector3.back);
+            ai.m_character.m_speed = ai.m_character.m_runSpeed = 0f;
             W.Step(4f);
             CreatureRegistry.TryGet(ai, out CreatureState cs);
-            Assert.True(cs.Tracks.HighestState() >= VanillaAlertness.Alerted);
+            Assert.Equal(VanillaAlertness.Engaged, cs.Tracks.HighestState());
 
-            // The player runs out of sight and the game lets go of its own target and alert.
-            player.transform.position = new Vector3(0f, 0f, -35f);
+            // The player runs out of sight; once the creature has measured that, the game lets go
+            // of its own target and alert, while the track is still up.
+            player.transform.position = new Vector3(0f, 0f, -25f);
+            W.Step(0.5f);
             ai.SetTarget(null);
             ai.SetAlerted(false);
-            W.Step(0.5f);
+            W.Step(0.25f);
+            Assert.True(cs.Tracks.HighestState() >= VanillaAlertness.Alerted);
             Assert.True(ai.IsAlerted());
             W.Step(15f);
             Assert.Equal(VanillaAlertness.Unaware, cs.Tracks.HighestState());
@@ -81,6 +85,11 @@ namespace ShadowsOfMidgard.Tests
             SoMInterop.SetForceAlert(ai.m_character, false);
             W.Step(2f);
             Assert.False(ai.IsAlerted());
+
+            // An alert the game raised on its own is not the driver's to lower.
+            ai.Alert();
+            W.Step(2f);
+            Assert.True(ai.IsAlerted());
         }
 
         // Crouching still under a roof at night: the stealth model does not see this player, the game would.
