@@ -300,8 +300,10 @@ namespace ShadowsOfMidgard
             Directives dir = ResolveDirectives(cs, now);
             if (dir.Exempt)
             {
-                // Exempt creatures also go to tier 3, without evaluation or expiry.
+                // Exempt creatures also go to tier 3, without evaluation or expiry. They still
+                // publish: the digest carries the brain-off bit and the interop acknowledgement.
                 cs.Tier = 3;
+                Publish?.Invoke(cs, in dir, now);
                 return;
             }
 
