@@ -143,7 +143,7 @@ namespace ShadowsOfMidgard.Tests
             Assert.Contains(";driving=1;tracks=1;alert=3;det=1.00;som=2;src=zdo;brain=on;", SoMInterop.Describe(c));
             Assert.Contains(" active=1 degraded=0 creatures=2 players=1 ", SoMInterop.Report());
 
-            Assert.Equal(SoMInterop.AlertnessUnknown, SoMInterop.GetCreatureAlertness(null));
+            Assert.Equal(SoMInterop.AlertnessUnknown, SoMInterop.GetCreatureAlertness(player));
             Assert.Equal(SoMInterop.DetectionUnknown, SoMInterop.GetTrackDetection(stranger.m_character, id));
             Assert.Equal(SoMInterop.TriUnknown, SoMInterop.GetTrackCanSee(c, id + 1));
             Assert.Equal(-1f, SoMInterop.GetTrackTimeSinceSeen(c, 0L));
