@@ -1,7 +1,9 @@
 // Jobs 24 to 26: stealth statistics on the local player's ZDO, their export on the server, and the
 // debug log lines.
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -43,31 +45,48 @@ namespace ShadowsOfMidgard.Tests
             Assert.Equal(1u, row.Engagements);
         }
 
+        private void Sneak(Player player, float seconds)
+        {
+            player.SetCrouch(true);
+            W.Step(seconds);
+            player.SetCrouch(false);
+        }
+
+        private static double ExportedSneakTime()
+        {
+            string json = File.ReadAllText(ExportFile);
+            Assert.Contains("\"7001\": {\n            \"name\": \"Aslaug\",", json);
+            return double.Parse(Regex.Match(json, "\"sneak_time_seconds\": ([0-9.]+),").Groups[1].Value, CultureInfo.InvariantCulture);
+        }
+
         [Fact]
-        public void TheServerExportsChangedTotalsEveryMinuteAndAtShutdown()
+        public void TheServerExportsChangedTotalsAtMostEveryMinuteAndAtShutdown()
         {
             File.Delete(ExportFile);
             Player player = W.SpawnPlayer(Vector3.zero);
             W.Step(0.1f);
             Assert.Contains("\"players\": {}", File.ReadAllText(ExportFile));
 
-            player.SetCrouch(true);
-            W.Step(5f);
-            player.SetCrouch(false);
+            // Counters reach the player's ZDO every 10 s, the server sweeps them every 15 s and
+            // writes at most once a minute: t = 60.
+            Sneak(player, 5f);
             W.Step(56f);
-            string json = File.ReadAllText(ExportFile);
-            Assert.Contains("\"7001\": {\n            \"name\": \"Aslaug\",\n            \"sneak_time_seconds\": 5.0,", json);
+            Assert.InRange(ExportedSneakTime(), 4.9, 5.1);
 
             File.Delete(ExportFile);
             W.Step(60f);
             Assert.False(File.Exists(ExportFile));
 
-            player.SetCrouch(true);
-            W.Step(2f);
-            player.SetCrouch(false);
-            W.Step(16f);
+            Sneak(player, 2f);
+            W.Step(13f);
+            Assert.InRange(ExportedSneakTime(), 6.9, 7.1);
+
+            File.Delete(ExportFile);
+            Sneak(player, 1f);
+            W.Step(20f);
+            Assert.False(File.Exists(ExportFile));
             W.CloseWorld();
-            Assert.Contains("\"sneak_time_seconds\": 7.0,", File.ReadAllText(ExportFile));
+            Assert.InRange(ExportedSneakTime(), 7.9, 8.1);
         }
 
         [Fact]
