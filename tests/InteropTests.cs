@@ -181,6 +181,36 @@ namespace ShadowsOfMidgard.Tests
         }
 
         [Fact]
+        public void TheOwnerRewritesTheDigestOnlyWhenAReaderWouldSeeADifference()
+        {
+            Player player = W.SpawnPlayer(Vector3.zero);
+            long id = player.GetPlayerID();
+            MonsterAI ai = Monster(new Vector3(0f, 0f, 10f), Vector3.back);
+            W.Step(2f);
+            ZDO zdo = Zdo(ai);
+            byte[] settled = zdo.GetByteArray(SoMKeys.DigestHash);
+            W.Step(6f);
+            Assert.Same(settled, zdo.GetByteArray(SoMKeys.DigestHash));
+
+            byte[] stale = (byte[])settled.Clone();
+            stale[0] = 2;
+            zdo.Set(SoMKeys.DigestHash, stale);
+            Assert.Equal(-1, TrackDigest.ReadHighestState(zdo));
+            Assert.False(TrackDigest.TryReadTrack(zdo, id, out _));
+            Assert.StartsWith("digest=malformed;bytes=14;ver=2;", TrackDigest.Describe(zdo));
+            byte[] padded = new byte[settled.Length + 5];
+            settled.CopyTo(padded, 0);
+            padded[2] = 5;
+            zdo.Set(SoMKeys.DigestHash, padded);
+            Assert.Equal(1, TrackDigest.ReadSlotCount(zdo));
+            Assert.True(TrackDigest.TryReadSlot(zdo, 0, out DigestTrack slot) && slot.PlayerId == id);
+            Assert.False(TrackDigest.TryReadSlot(zdo, 1, out _));
+
+            W.Step(0.5f);
+            Assert.Equal(settled, zdo.GetByteArray(SoMKeys.DigestHash));
+        }
+
+        [Fact]
         public void TheOlderAwarenessApiProjectsTheLoudestTrack()
         {
             Player player = W.SpawnPlayer(Vector3.zero);
