@@ -44,6 +44,7 @@ namespace ShadowsOfMidgard.Tests
         [Fact]
         public void AFailedFeatureRowSwitchesOnlyThatFeatureOffAndAFailedFatalRowKeepsTheGameVanilla()
         {
+            int applied = PatchInstaller.AppliedCount;
             Player player = W.SpawnPlayer(Vector3.zero);
             using (Fail(VanillaBind.Character_OnDamagedDelegate))
             {
@@ -82,7 +83,7 @@ namespace ShadowsOfMidgard.Tests
                 PatchInstaller.Uninstall();
                 PatchInstaller.Install();
             }
-            Assert.Equal(11, PatchInstaller.AppliedCount);
+            Assert.Equal(applied, PatchInstaller.AppliedCount);
             Assert.False(watcher.CanSeeTarget(player));
         }
 

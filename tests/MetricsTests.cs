@@ -120,7 +120,7 @@ namespace ShadowsOfMidgard.Tests
             Assert.DoesNotContain(Log, l => l.StartsWith("[Visibility]") || l.StartsWith("[LOS]") || l.StartsWith("[Detection]"));
             PatchInstaller.Uninstall();
             PatchInstaller.Install();
-            Assert.Contains(Log, l => l.StartsWith("[SoM/Patches] 11 applied. id=" + PatchInstaller.HarmonyId) && l.Contains("\n  ok     P_ZNetScene_Awake"));
+            Assert.Contains(Log, l => l.StartsWith("[SoM/Patches] " + PatchInstaller.AppliedCount + " applied. id=" + PatchInstaller.HarmonyId) && l.Contains("\n  ok     P_ZNetScene_Awake"));
         }
     }
 }
