@@ -123,12 +123,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data)
         {
@@ -254,9 +251,7 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => ValueText.Write(BoxedValue, SettingType);
 
-        /// <summary>Parses <paramref name="value"/> and sets it; unreadable text is reported and ignored.</summary>
-        public void SetSerializedValue(string value) => SetText(value, true);
-
+        /// <summary>Parses the text and sets it; unreadable text is reported and ignored.</summary>
         internal void SetText(string text, bool notify)
         {
             object v;

@@ -40,7 +40,6 @@ public static class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
 
@@ -59,7 +58,6 @@ public class ZDO
 
     public int GetPrefab() => _prefab;
     public void SetPrefab(int prefab) => _prefab = prefab;
-    public long GetOwner() => _owner;
     public void SetOwner(long owner) => _owner = owner;
     public bool IsOwner() => ZDOMan.instance != null && _owner == ZDOMan.instance.SessionID;
 

@@ -167,9 +167,6 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, q);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask);
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results,
             int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

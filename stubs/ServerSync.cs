@@ -3,7 +3,6 @@
 // host or test can see what would be synchronised and which entry locks the configuration.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using BepInEx.Configuration;
 
 namespace ServerSync
@@ -13,7 +12,6 @@ namespace ServerSync
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
 
         public ConfigEntry<T> SourceConfig { get; }
-        public bool SynchronizedConfig { get; set; } = true;
     }
 
     public class ConfigSync
@@ -34,10 +32,6 @@ namespace ServerSync
 
         /// <summary>The entry registered by <see cref="AddLockingConfigEntry{T}"/>, or null.</summary>
         public ConfigEntryBase LockingEntry { get; private set; }
-
-        /// <summary>The locking entry's value (non-zero = locked); only meaningful on a server.</summary>
-        public bool IsLocked =>
-            LockingEntry != null && Convert.ToInt32(LockingEntry.BoxedValue, CultureInfo.InvariantCulture) != 0;
 
         /// <summary>Registers an entry; registering it again returns the first registration.</summary>
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)

@@ -45,11 +45,8 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
         public static Vector3 Normalize(Vector3 v) => v.normalized;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float m = n.sqrMagnitude; return m < 1e-10f ? v : v - n * (Dot(v, n) / m); }
         public static float Angle(Vector3 from, Vector3 to)
         {
             float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -127,7 +124,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
         public static float Clamp(float v, float min, float max) => v < min ? min : (v > max ? max : v);
@@ -141,16 +137,9 @@ namespace UnityEngine
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Exp(float p) => (float)Math.Exp(p);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float MoveTowards(float c, float target, float maxDelta) => Abs(target - c) <= maxDelta ? target : c + Sign(target - c) * maxDelta;
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
@@ -159,16 +148,12 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
-        private static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     }
 
     public static class Random
     {
         private static System.Random _rng = new System.Random(12345);
-        public static void InitState(int seed) { _rng = new System.Random(seed); }
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
@@ -205,7 +190,6 @@ namespace UnityEngine
             else if (o is Component c) c.gameObject.DestroyComponent(c);
             else o._destroyed = true;
         }
-        public static void DestroyImmediate(Object o) => Destroy(o);
 
         public static T FindObjectOfType<T>() where T : Object
         {
@@ -238,7 +222,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         private readonly List<Component> _components = new List<Component>();
-        private bool _active = true;
 
         public GameObject() : this("GameObject") { }
         /// <summary>A RectTransform among the components takes the place of the plain Transform, as in the engine.</summary>
@@ -256,9 +239,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _active;
-        public bool activeInHierarchy => _active && !_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) { _active = value; }
+        public bool activeInHierarchy => !_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -356,7 +337,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent
         {
@@ -369,8 +349,6 @@ namespace UnityEngine
             parent = p;
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public Vector3 position
         {
@@ -427,26 +405,18 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string method, float delay) => EngineLoop.Later(this, method, delay);
-        public void CancelInvoke() => EngineLoop.Cancel(this);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     /// <summary>
-    /// The host's frame loop: Step advances <see cref="Time"/> and runs Start (once) and Update on
-    /// every live, enabled behaviour, then LateUpdate, as the engine's player loop would.
+    /// The host's frame loop: Step advances <see cref="Time"/> and runs Update on every live,
+    /// enabled behaviour, as the engine's player loop would.
     /// </summary>
     public static class EngineLoop
     {
         private static readonly List<Behaviour> _live = new List<Behaviour>();
-        private static readonly HashSet<Behaviour> _started = new HashSet<Behaviour>();
-        private static readonly List<(MonoBehaviour who, string method, float at)> _invokes = new List<(MonoBehaviour, string, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Register(Behaviour b) => _live.Add(b);
-        internal static void Later(MonoBehaviour b, string m, float delay) => _invokes.Add((b, m, Time.time + delay));
-        internal static void Cancel(MonoBehaviour b) => _invokes.RemoveAll(i => ReferenceEquals(i.who, b));
 
         internal static MethodInfo Find(Type t, string name)
         {
@@ -464,28 +434,7 @@ namespace UnityEngine
             Time.frameCount++;
             _live.RemoveAll(b => b._destroyed);
             Behaviour[] now = _live.ToArray();
-            foreach (Behaviour b in now)
-            {
-                if (b._destroyed || !b.isActiveAndEnabled || !_started.Add(b)) continue;
-                Object.Call(b, "Start");
-            }
             foreach (Behaviour b in now) if (!b._destroyed && b.isActiveAndEnabled) Object.Call(b, "Update");
-            foreach (Behaviour b in now) if (!b._destroyed && b.isActiveAndEnabled) Object.Call(b, "LateUpdate");
-            foreach (var i in _invokes.ToArray())
-            {
-                if (i.at > Time.time) continue;
-                _invokes.Remove(i);
-                if (!i.who._destroyed) Object.Call(i.who, i.method);
-            }
-        }
-
-        /// <summary>Destroys every object, as unloading the scene does.</summary>
-        public static void Unload()
-        {
-            foreach (GameObject go in GameObject.All.ToArray()) if (go.transform.parent == null) Object.Destroy(go);
-            _live.Clear();
-            _started.Clear();
-            _invokes.Clear();
         }
     }
 }
