@@ -12,6 +12,7 @@ namespace ShadowsOfMidgard.Tests
         [Fact]
         public void ASpawnedCreatureIsRegisteredDrivableAndLeavesWithItsTableWhenDestroyed()
         {
+            Set(Settings.Entry<int>(Plugin, "8 - Detection Ranges", "MaxTrackedPlayersPerCreature"), 3);
             MonsterAI ai = W.SpawnMonster("Greydwarf", "$enemy_greydwarf", new Vector3(0f, 0f, 10f), Vector3.back);
             W.Step(0.1f);
             Assert.True(CreatureRegistry.TryGet(ai, out CreatureState cs));
@@ -19,7 +20,7 @@ namespace ShadowsOfMidgard.Tests
             Assert.Same(cs, byBody);
             Assert.True(cs.Drivable);
             TrackTable table = cs.Tracks;
-            Assert.NotNull(table);
+            Assert.Equal(3, table.Capacity);
 
             Object.Destroy(ai.gameObject);
             W.Step(0.1f);
