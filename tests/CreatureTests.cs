@@ -76,15 +76,6 @@ namespace ShadowsOfMidgard.Tests
             Assert.InRange(Vector3.Distance(player.GetCenterPoint(), p.AimPoint), 0f, 0.11f);
         }
 
-        // Crouching still under a roof at night: the stealth model does not see this player, the game would.
-        private Player HiddenPlayer()
-        {
-            W.Weather("Clear", 0.2f, 0.001f);
-            W.Roof(Vector3.zero);
-            Player player = W.SpawnPlayer(Vector3.zero);
-            player.SetCrouch(true);
-            return player;
-        }
     }
 }
 

@@ -70,6 +70,16 @@ namespace ShadowsOfMidgard.Tests
             entry.Value = value;
         }
 
+        // Crouching still under a roof at night: the stealth model does not see this player, the game would.
+        protected Player HiddenPlayer()
+        {
+            W.Weather("Clear", 0.2f, 0.001f);
+            W.Roof(Vector3.zero);
+            Player player = W.SpawnPlayer(Vector3.zero);
+            player.SetCrouch(true);
+            return player;
+        }
+
         public void Dispose()
         {
             ManualLogSource.Logged -= _log;

@@ -92,14 +92,5 @@ namespace ShadowsOfMidgard.Tests
             Assert.True(ai.IsAlerted());
         }
 
-        // Crouching still under a roof at night: the stealth model does not see this player, the game would.
-        private Player HiddenPlayer()
-        {
-            W.Weather("Clear", 0.2f, 0.001f);
-            W.Roof(Vector3.zero);
-            Player player = W.SpawnPlayer(Vector3.zero);
-            player.SetCrouch(true);
-            return player;
-        }
     }
 }
