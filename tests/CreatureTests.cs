@@ -75,7 +75,6 @@ namespace ShadowsOfMidgard.Tests
             Assert.Equal(LosAimPoint.Center, p.AimRule);
             Assert.InRange(Vector3.Distance(player.GetCenterPoint(), p.AimPoint), 0f, 0.11f);
         }
-
     }
 }
 

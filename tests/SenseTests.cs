@@ -91,6 +91,5 @@ namespace ShadowsOfMidgard.Tests
             W.Step(2f);
             Assert.True(ai.IsAlerted());
         }
-
     }
 }
