@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ShadowsOfMidgard
@@ -236,13 +237,23 @@ namespace ShadowsOfMidgard
             if (!cs.SupportsTargeting)
             {
                 var animal = cs.Animal;
-                return animal != null && animal.m_target != null;
+                return animal != null && AnimalHasTarget(animal);
             }
 
             Character target;
             // When the target cannot be read, the creature counts as having one, so its alert is
             // kept.
             return !BehaviorSystem.TryGetTarget(cs, out target) || target != null;
+        }
+
+        /// <summary>
+        /// Kept out of line so that a missing AnimalAI.m_target member fails only for an animal,
+        /// whose patch is then not applied, and not when VanillaHasTarget is compiled for a monster.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static bool AnimalHasTarget(AnimalAI animal)
+        {
+            return animal.m_target != null;
         }
 
         /// <summary>

@@ -314,6 +314,12 @@ namespace ShadowsOfMidgard
                 return false;
             }
 
+            // The owner raises the ally's own track of the player to Alerted, as a hit raises it to
+            // Engaged, so its own brain goes after the player instead of standing idle.
+            long playerId = PlayerRegistry.IdOf(targetChar as Player);
+            if (playerId != 0L && CreatureRegistry.TryGet(other, out var cs) && cs != null && cs.IsOwner && cs.Tracks != null)
+                cs.Tracks.GetOrAdd(playerId, now).RaiseTo(VanillaAlertness.Alerted, SOMConfig.Active.AlertedThreshold, targetChar.transform.position, now);
+
             // The ally counts as reached even when RaiseAlert changes nothing, for instance when
             // it is already alerted or inside its debounce. The target is still handed on.
             AlertDriver.RaiseAlert(other, now);

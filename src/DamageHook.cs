@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ShadowsOfMidgard
@@ -19,10 +20,20 @@ namespace ShadowsOfMidgard
             BaseAI ai = cs.Ai;
             if (ai == null) return;
 
+            Hook(creature, ai);
+            cs.DamageHooked = true;
+        }
+
+        /// <summary>
+        /// Kept out of line so that a missing m_onDamaged member fails when this method is
+        /// compiled, which DamageHookAvailable prevents, and not when Subscribe itself is compiled.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Hook(Character creature, BaseAI ai)
+        {
             // The lambda captures ai, so OnHurt looks up the current registry entry at each hit
             // rather than holding cs.
             creature.m_onDamaged += (dmg, attacker) => OnHurt(ai, attacker);
-            cs.DamageHooked = true;
         }
 
         static void OnHurt(BaseAI ai, Character attacker)
@@ -58,14 +69,12 @@ namespace ShadowsOfMidgard
                 StealthConfigModel cfg = SOMConfig.Active;
                 // When no config is active, 0.75 is used as the engaged threshold.
                 float engaged = cfg != null ? cfg.EngagedThreshold : 0.75f;
-                // Detection is only raised, never lowered, when already above the threshold.
-                if (track.Detection < engaged) track.Detection = engaged;
-                if ((int)track.State < (int)VanillaAlertness.Engaged)
-                    track.EnterState(VanillaAlertness.Engaged);
-
-                track.LastKnownPosition = attacker.transform.position;
-                track.TimeSinceSeen = 0f;
-                track.LastSeenTime = now;
+                Track before = track;
+                track.RaiseTo(VanillaAlertness.Engaged, engaged, attacker.transform.position, now);
+                // The rise happens between evaluations, so it is counted here; a killing blow counts
+                // only as the kill above.
+                if (creature.GetHealth() > 0f)
+                    StealthMetrics.NoteEdges(id, before.CanSee, before.CanHear, before.State, ref track);
             }
             catch (Exception ex) { Runtime.ReportFault("DamageHook.OnHurt", ex); }
         }

@@ -416,9 +416,9 @@ public static class MetricsExport
     /// so the next session's file starts at zero.</summary>
     public static void Clear()
     {
-        // The final write runs only if a session began, so a Clear with no server Tick writes no
-        // file.
-        if (_dirty && _sessionStartedAtUtc != null)
+        // The final write runs only while the export is on and a session began, so a Clear with no
+        // server Tick writes no file.
+        if (Enabled && _dirty && _sessionStartedAtUtc != null)
         {
             // A final write so totals gathered since the last write are not lost.
             Write();

@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace ShadowsOfMidgard
 {
+    // Drives a passive creature's alert from its tracks on each AI tick.
     // Clears a passive creature's player target before its AI tick once SoM's own track for
     // that player has gone cold: measured recently, no sense this tick, no detection, and no
     // rung above Suspicious. Only Player targets are touched; exempt or undriven creatures
@@ -25,14 +26,17 @@ namespace ShadowsOfMidgard
                 if (!Runtime.Perceiving) return;
                 if (__instance == null) return;
 
-                Character tgt = __instance.m_target;
-                if (tgt == null) return;
-
                 // This may clear a target, so an unclassified creature must keep its vanilla target.
                 if (!CreatureRegistry.TryGet(__instance, out var cs) || cs == null) return;
                 if (!cs.Drivable) return;
 
                 if (StealthExemption.IsExempt(__instance)) return;
+
+                // The animal's alert follows its tracks on every AI tick, target or not.
+                AlertDriver.DriveFromTracks(cs, Time.time);
+
+                Character tgt = __instance.m_target;
+                if (tgt == null) return;
 
                 // Player-path filter: AnimalAI.m_target accepts any Character; we only
                 // intervene when the target is a Player.

@@ -68,7 +68,8 @@ namespace ShadowsOfMidgard
                 // The patches from here on install independently. A failure is counted in
                 // SkippedCount but does not roll anything back.
                 Apply(typeof(P_MonsterAI_UpdateAI));
-                Apply(typeof(P_AnimalAI_UpdateAI));
+                // Its prefix reads AnimalAI.m_target, so it is applied only while that member is bound.
+                if (VanillaBind.Ok(VanillaBind.AnimalAI_Target)) Apply(typeof(P_AnimalAI_UpdateAI));
                 Apply(typeof(P_Humanoid_StartAttack));
                 Apply(typeof(P_Character_SetMoveDir));
                 Apply(typeof(P_Character_UpdateWalking));

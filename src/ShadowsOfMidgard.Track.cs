@@ -97,6 +97,19 @@ namespace ShadowsOfMidgard
             TimeInCurrentState = 0f;
             FleeRolled = FleeRollPassed = false;
         }
+
+        /// <summary>
+        /// Raises the track to at least the given rung and detection, with the player seen now at
+        /// the given position. Detection is only raised, never lowered.
+        /// </summary>
+        public void RaiseTo(VanillaAlertness rung, float detection, Vector3 at, float now)
+        {
+            if (Detection < detection) Detection = detection;
+            if ((int)State < (int)rung) EnterState(rung);
+            LastKnownPosition = at;
+            TimeSinceSeen = 0f;
+            LastSeenTime = now;
+        }
     }
 
     /// <summary>

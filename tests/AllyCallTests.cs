@@ -78,7 +78,6 @@ namespace ShadowsOfMidgard.Tests
         public void OnlyKinWithin30MetresMakeACallAndItReachesNoFurther()
         {
             W.SpawnPlayer(Vector3.zero);
-            Set(Setting<float>("2 - StealthBrain", "VisionThreshold"), 0.2f);
             Set(Setting<float>("2 - StealthBrain", "OtherSpeciesCallChance"), 100f);
 
             // No kin near: the other species is never called, whatever its chance.
@@ -86,12 +85,17 @@ namespace ShadowsOfMidgard.Tests
             Assert.False(alerted[0]);
             Disperse(caller, others);
 
-            // Kin near makes the call; kin beyond the 30 m call radius does not hear it.
+            // Kin near makes the call; kin beyond the 30 m call radius does not hear it. The near
+            // kin stands 26 m from the caller and 28 m from the player, too far to notice them by
+            // itself: the call sends it after the player, and it comes until it has them.
             (caller, others, alerted) = Gather(new Vector3(200f, 0f, 0f),
-                ("Greydwarf", "$enemy_greydwarf", new Vector3(-3f, 0f, 22f)),
+                ("Greydwarf", "$enemy_greydwarf", new Vector3(26f, 0f, 10f)),
                 ("Greydwarf", "$enemy_greydwarf", new Vector3(0f, 0f, 60f)));
-            Assert.True(Answered(others[0], W.Player));
+            Assert.True(alerted[0]);
             Assert.False(alerted[1]);
+            W.Step(3f);
+            Assert.True(Answered(others[0], W.Player));
+            Assert.True(Vector3.Distance(others[0].transform.position, W.Player.transform.position) < 20f);
         }
     }
 }

@@ -157,6 +157,9 @@ namespace ShadowsOfMidgard.Tests
             Assert.Equal(1, n);
             Assert.Equal(player.GetPlayerID(), rows[0].SubjectId);
             Assert.Equal(1u, rows[0].UndetectedKills);
+            // The blow it survived raised it to Engaged: one alert and one engagement; the kills add none.
+            Assert.Equal(1u, rows[0].AlertsCaused);
+            Assert.Equal(1u, rows[0].Engagements);
         }
 
         [Fact]
@@ -176,6 +179,38 @@ namespace ShadowsOfMidgard.Tests
             player.transform.position = new Vector3(300f, 0f, 0f);
             W.Step(4f);
             Assert.Null(deer.m_target);
+        }
+
+        [Fact]
+        public void ADrivenAnimalsAlertFollowsItsTracksAndForceAlertUnlessAnimalsAreLeftToTheGame()
+        {
+            Player player = HiddenPlayer();
+            AnimalAI deer = W.SpawnAnimal("Deer", "$enemy_deer", new Vector3(0f, 0f, 8f), Vector3.forward);
+            deer.m_character.m_speed = deer.m_character.m_runSpeed = 0f;
+            SoMInterop.SetForceAlert(deer.m_character, true);
+            W.Step(1f);
+            Assert.True(deer.IsAlerted());
+            SoMInterop.SetForceAlert(deer.m_character, false);
+            W.Step(1f);
+            Assert.False(deer.IsAlerted());
+
+            player.SetCrouch(false);
+            player.SetRun(true);
+            player.SetMoveDir(Vector3.right);
+            W.Step(1.5f);
+            Assert.True(TrackState(deer, player) >= VanillaAlertness.Alerted);
+            Assert.True(deer.IsAlerted());
+
+            player.SetMoveDir(Vector3.zero);
+            player.transform.position = new Vector3(300f, 0f, 0f);
+            W.Step(8f);
+            Assert.Null(deer.m_target);
+            Assert.False(deer.IsAlerted());
+
+            Set(SOMConfig.DriveAnimals, false);
+            SoMInterop.SetForceAlert(deer.m_character, true);
+            W.Step(1f);
+            Assert.False(deer.IsAlerted());
         }
     }
 }

@@ -67,6 +67,14 @@ namespace ShadowsOfMidgard.Tests
             Assert.False(watcher.CanSeeTarget(player));
             try
             {
+                // Without AnimalAI.m_target the animal patch, which reads it, is left out.
+                using (Fail(VanillaBind.AnimalAI_Target))
+                {
+                    PatchInstaller.Uninstall();
+                    Assert.True(PatchInstaller.Install());
+                    Assert.Equal(applied - 1, PatchInstaller.AppliedCount);
+                    Assert.DoesNotContain("P_AnimalAI_UpdateAI", PatchInstaller.Report());
+                }
                 using (Fail(VanillaBind.BaseAI_SetAlerted))
                 {
                     Assert.False(VanillaBind.AlertDriveAvailable);

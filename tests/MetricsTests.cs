@@ -90,6 +90,19 @@ namespace ShadowsOfMidgard.Tests
         }
 
         [Fact]
+        public void WithTheExportSwitchedOffTheServerWritesNoFileAtShutdown()
+        {
+            Player player = W.SpawnPlayer(Vector3.zero);
+            W.Step(0.1f);
+            File.Delete(ExportFile);
+            Sneak(player, 2f);
+            W.Step(14f);
+            Set(SOMConfig.TelemetryExport, false);
+            W.CloseWorld();
+            Assert.False(File.Exists(ExportFile));
+        }
+
+        [Fact]
         public void DebugSwitchesLogThrottledLinesAndTheFullTables()
         {
             Set(SOMConfig.DebugVision, true);
