@@ -296,7 +296,7 @@ namespace ShadowsOfMidgard
                 flee                                  ? AIBehaviorAction.StrategicRetreat :
                 state == VanillaAlertness.Suspicious  ? (lastKnown != Vector3.zero ? AIBehaviorAction.Investigate
                                                                                    : AIBehaviorAction.Search) :
-                state == VanillaAlertness.Alerted     ? (canSense ? AIBehaviorAction.Search : AIBehaviorAction.Investigate) :
+                state == VanillaAlertness.Alerted     ? (canSense ? AIBehaviorAction.Investigate : AIBehaviorAction.Search) :
                 state == VanillaAlertness.Engaged     ? AIBehaviorAction.Attack :
                                                         AIBehaviorAction.Idle;
             TargetPriority prio;

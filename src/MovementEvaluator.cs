@@ -127,10 +127,11 @@ namespace ShadowsOfMidgard
                 }
             }
 
-            // Set whatever movement case ran, so Suspicious creatures without a live target do not
-            // search.
+            // Set whatever movement case ran, so Suspicious creatures without a live target, and
+            // Alerted ones that still sense it, do not search.
             decision.ShouldSearch =
-                (state == VanillaAlertness.Suspicious || state == VanillaAlertness.Alerted) && hasTarget;
+                (state == VanillaAlertness.Suspicious || (state == VanillaAlertness.Alerted && !trk.CanSense))
+                && hasTarget;
 
             // The directive may override the config give-up time.
             decision.ShouldGiveUp = trk.TimeSinceSeen > dir.GiveUpTime(cfg.GiveUpTime);

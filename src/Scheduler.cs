@@ -614,9 +614,14 @@ namespace ShadowsOfMidgard
             // The budget reset runs without a guard.
             Budget.Reset();
 
-            // This clears Runtime's fault set so that each site can log once more in the next
-            // session.
+            // This clears Runtime's fault set, the scheduler's own and those of the systems it
+            // drives, so that each site can log once more in the next session.
             Runtime.ResetErrorSuppression();
+            ResetErrorSuppression();
+            StealthBrain.ResetErrorSuppression();
+            BehaviorSystem.ResetErrorSuppression();
+            AlertDriver.ResetErrorSuppression();
+            AllyCall.ResetErrorSuppression();
         }
 
         // ---------------- Reporting ----------------

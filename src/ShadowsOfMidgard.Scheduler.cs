@@ -437,6 +437,7 @@ namespace ShadowsOfMidgard
             // faults from this teardown stay suppressed only within it.
             Budget.Reset();
             Runtime.ResetErrorSuppression();
+            ResetErrorSuppression();
         }
 
         static void MaybeLogPerformance(float now)

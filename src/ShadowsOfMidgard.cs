@@ -130,9 +130,10 @@ namespace ShadowsOfMidgard
 
             // Installing the lock is the whole of SoM's defence against a rogue
             // client. A failure must NOT be swallowed: that leaves every client free
-            // to broadcast its own config to the server.
+            // to broadcast its own config to the server. It is logged and rethrown, so Init stops
+            // before any synced setting is bound.
             try { Sync.AddLockingConfigEntry(ServerConfigLocked); }
-            catch (Exception e) { ShadowsOfMidgard.Log?.LogError("[SoM] Could not install the config lock. Server admin protection is DISABLED for this session: any connected client is now able to broadcast its own gameplay settings to " + $"every other player. Reason: {e}"); }
+            catch (Exception e) { ShadowsOfMidgard.Log?.LogError("[SoM] Could not install the config lock, so Shadows of Midgard does not start: without it any connected client could broadcast its own gameplay settings to " + $"every other player. Reason: {e}"); throw; }
         }
 
         // ------------------------------------------------------------------

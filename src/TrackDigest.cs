@@ -207,8 +207,8 @@ namespace ShadowsOfMidgard
                                   VanillaAlertness rung, byte[] stored, byte[] encoded, int needed)
         {
             // A creature that never had tracks writes nothing, so untouched creatures add no ZDO
-            // key.
-            if (count == 0 && stored == null) return false; // nothing to say, nothing on the wire
+            // key. An exempt one still writes its header, which carries the brain-off bit.
+            if (count == 0 && stored == null && !st.IsExempt) return false; // nothing to say, nothing on the wire
 
             bool fresh = stored != null && stored.Length == needed
                          && stored.Length >= HeaderBytes && stored[0] == LayoutVersion;

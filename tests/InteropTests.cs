@@ -38,6 +38,9 @@ namespace ShadowsOfMidgard.Tests
             MonsterAI walled = Monster(new Vector3(22f, 0f, 2f), Vector3.left);
             MonsterAI seer = Monster(new Vector3(22f, 0f, -2f), Vector3.left);
             MonsterAI plain = Monster(new Vector3(-4f, 0f, 30f), Vector3.back);
+            // Exempted before it ever tracked anyone, so it has no digest yet.
+            MonsterAI untracked = Monster(new Vector3(0f, 0f, 200f), Vector3.back);
+            Assert.True(SoMInterop.SetExempt(untracked.m_character, true));
             W.Step(1f);
             Assert.False(exempt.CanSeeTarget(player));
 
@@ -51,6 +54,7 @@ namespace ShadowsOfMidgard.Tests
             Assert.True(SoMInterop.IsBrainOff(exempt.m_character));
             Assert.Equal(1, TrackDigest.ReadBrainOff(Zdo(exempt)));
             Assert.Equal(0, TrackDigest.ReadSlotCount(Zdo(exempt)));
+            Assert.Equal(1, TrackDigest.ReadBrainOff(Zdo(untracked)));
             Assert.True(farSighted.CanSeeTarget(player));
             Assert.Equal(SoMInterop.TriYes, SoMInterop.GetTrackCanSee(farSighted.m_character, id));
             Assert.True(SoMInterop.GetTrackAlertness(forced.m_character, id) >= SoMInterop.AlertnessAlerted);
