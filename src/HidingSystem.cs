@@ -32,11 +32,11 @@ namespace ShadowsOfMidgard
             }
 
             // The foliage pair comes from the player's own buffer.
-            VegetationSampler.TryGetCover(profile, now, out int bushHits, out int grassHits);
+            VegetationSampler.TryGetCover(profile, now, out int grassHits, out int bushHits);
 
             float scalar = Compute(
-                grassHits,
                 bushHits,
+                grassHits,
                 profile.IsCrouching,
                 cfg,
                 out float bush,

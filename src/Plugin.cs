@@ -316,10 +316,10 @@ namespace ShadowsOfMidgard
             // Consume, never sample. Foliage is sampled on the scheduler's cadence, so a
             // player who is not sampled this frame keeps the cover recorded when they
             // were.
-            int bushHits;
             int grassHits;
-            VegetationSampler.TryGetCover(profile, now, out bushHits, out grassHits);
-            float total = Compute(grassHits, bushHits, profile.IsCrouching, cfg,
+            int bushHits;
+            VegetationSampler.TryGetCover(profile, now, out grassHits, out bushHits);
+            float total = Compute(bushHits, grassHits, profile.IsCrouching, cfg,
                 out float bush, out float grass, out float crouch);
             profile.SetHiding(total, bush, grass, crouch);
             return total;

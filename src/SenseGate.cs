@@ -110,13 +110,13 @@ namespace ShadowsOfMidgard
             BaseAI ai = cs.Ai;
             // The BaseAI flag is read only when VanillaBind.MistVisionReadable; otherwise this
             // part is false and the profile alone decides.
-            bool many  = ai != null && VanillaBind.MistVisionReadable && ai.m_mistVision;
+            bool live  = ai != null && VanillaBind.MistVisionReadable && ai.m_mistVision;
             // An empty DirProfile falls back to ProfileTable.Default; a named profile that comes
             // back null adds nothing.
             AIProfile profile = string.IsNullOrEmpty(cs.DirProfile)
                 ? ProfileTable.Default
                 : ProfileTable.Get(cs.DirProfile);
-            return many || (profile != null && profile.MistVision);
+            return live || (profile != null && profile.MistVision);
         }
     }
 }

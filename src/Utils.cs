@@ -253,10 +253,10 @@ public static class StealthDebugger
     public static void LogCombatAllowed(Character ai, float aggression, bool favorDefense)
     {
         if (!AIDebugEnabled) return;
-        string slot = favorDefense ? ALLOWED_DEFENSIVE : ALLOWED_OFFENSIVE;
+        string state = favorDefense ? ALLOWED_DEFENSIVE : ALLOWED_OFFENSIVE;
         // Allowed and blocked messages share one slot, so switching between a block reason and an
         // allowed stance logs at once.
-        if (!ShouldLog(IdOf(ai), SLOT_COMBAT_BLOCK, slot)) return;
+        if (!ShouldLog(IdOf(ai), SLOT_COMBAT_BLOCK, state)) return;
         ShadowsOfMidgard.Log?.LogInfo($"[Combat ALLOWED] ai={IdOf(ai)} {NameOf(ai)}: Aggression={aggression:F2} Stance={Stance(favorDefense)}");
     }
 
