@@ -45,9 +45,9 @@ namespace ShadowsOfMidgard
                 return false;
             }
 
-            // A tracks state of 2 or above wants an alert. Lower states and a missing tracks
+            // A tracks state of Alerted or above wants an alert. Lower states and a missing tracks
             // object want calm.
-            return (int)tracks.HighestState() >= 2;
+            return tracks.HighestState() >= VanillaAlertness.Alerted;
         }
 
         public static bool DriveFromTracks(CreatureState cs, float now)

@@ -443,9 +443,7 @@ namespace ShadowsOfMidgard
 
         private static int KeyOf(Character c)
         {
-            // The object cast calls the object's own GetHashCode, so any override on Character is
-            // not used as the key.
-            return ((object)c).GetHashCode();
+            return c.GetHashCode();
         }
 
         /// <summary>

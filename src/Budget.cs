@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using UnityEngine;
-using UEMath = UnityEngine.Mathf;
 
 namespace ShadowsOfMidgard;
 
@@ -234,7 +233,7 @@ public static class Budget {
         if (dt > MaxHonouredFrameDelta) { dt = MaxHonouredFrameDelta; }
         // ceil, not round: a fractional debt rounded away is a lap that
         // silently fails to complete.
-        int want = UEMath.CeilToInt(count * (dt / TargetLapPeriod));
+        int want = Mathf.CeilToInt(count * (dt / TargetLapPeriod));
         // With 50 creatures at 60 fps, 50 * 0.1667 = 8.33, which ceils to 9. A zero delta gives 0,
         // which is raised to 1.
         if (want < MinVisitsPerFrame) { want = MinVisitsPerFrame; }

@@ -63,7 +63,7 @@ namespace ShadowsOfMidgard
 
                 // Checked before the track is raised below, so it sees the rung from before the
                 // hit; a kill needs health at or below 0.
-                if ((int)track.State <= (int)VanillaAlertness.Suspicious && creature.GetHealth() <= 0f)
+                if (track.State <= VanillaAlertness.Suspicious && creature.GetHealth() <= 0f)
                     StealthMetrics.NoteUndetectedKill(id);
 
                 StealthConfigModel cfg = SOMConfig.Active;

@@ -60,7 +60,7 @@ namespace ShadowsOfMidgard
                 if (t.CanSee || t.CanHear)          { Declined++; return; }
                 if (t.Detection > 0f)               { Declined++; return; }
                 // Suspicious and below can be cleared; Alerted and above keep vanilla's target.
-                if ((int)t.State > (int)VanillaAlertness.Suspicious) { Declined++; return; }
+                if (t.State > VanillaAlertness.Suspicious) { Declined++; return; }
 
                 __instance.m_target = null;
                 TargetsCleared++;

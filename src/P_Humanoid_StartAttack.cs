@@ -42,7 +42,7 @@ namespace ShadowsOfMidgard
                 // vanilla attack.
                 if (!Budget.PositiveIsTrustworthy(in track, UnityEngine.Time.time)) return true;
                 // Alerted or above: vanilla attacks as usual.
-                if ((int)track.State >= (int)VanillaAlertness.Alerted) return true;
+                if (track.State >= VanillaAlertness.Alerted) return true;
 
                 StealthDebugger.LogCombatBlock(creature.Creature, "track below Alerted");
                 // Returning false cancels the attack on a player the creature has not noticed

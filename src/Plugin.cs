@@ -466,7 +466,7 @@ namespace ShadowsOfMidgard
                 float interval = SOMConfig.Active.AlertedLosRecheckInterval;
                 // Caching applies only at Alerted and above. Calm and suspicious rows always cast,
                 // so a player slipping into cover is noticed on the next evaluation.
-                bool cacheEligible = (int)trk.State >= (int)VanillaAlertness.Alerted;
+                bool cacheEligible = trk.State >= VanillaAlertness.Alerted;
                 float age = now - trk.LastLosCheckTime;
                 // The window is half-open and must not go backwards. With an interval of 0.5 s and
                 // a check at t=10.0, a call at 10.3 reuses HadLos and a call at 10.5 casts again.
@@ -613,7 +613,7 @@ namespace ShadowsOfMidgard
 
             // Cone. Only outside alert: a player outside the vision cone is seen at a tenth
             // of the visibility at most, less the further behind the observer they stand.
-            if ((int)trk.State < (int)VanillaAlertness.Alerted)
+            if (trk.State < VanillaAlertness.Alerted)
             {
                 Vector3 toPlayer = p.Position - origin;
                 // When the player stands on the observer's position, the direction falls back to
@@ -712,7 +712,7 @@ namespace ShadowsOfMidgard
         public static void ApplyForceAlert(ref Track trk, in Directives dir)
         {
             if (!dir.ForceAlert) return;
-            if ((int)trk.State < (int)VanillaAlertness.Alerted)
+            if (trk.State < VanillaAlertness.Alerted)
                 trk.EnterState(VanillaAlertness.Alerted);
         }
 
@@ -723,7 +723,7 @@ namespace ShadowsOfMidgard
         {
             // Close quarters is consulted only at Engaged and above, so calm, suspicious and
             // merely alerted creatures rely on the visibility model alone.
-            if ((int)trk.State < (int)VanillaAlertness.Engaged) return false;
+            if (trk.State < VanillaAlertness.Engaged) return false;
             float range = cfg.CloseQuartersRange;
             // The negated comparison also rejects a NaN range.
             if (!(range > 0f)) return false;

@@ -224,7 +224,7 @@ namespace ShadowsOfMidgard
             // The success line goes straight to the logger and is skipped, not buffered, when the
             // logger does not exist yet.
             _profiles[profile.Name] = profile;
-            (ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource)?.LogInfo(
+            ShadowsOfMidgard.Log?.LogInfo(
                 "[SoM][ProfileTable] registered profile '" + profile.Name + "'.");
             return true;
         }
@@ -284,13 +284,13 @@ namespace ShadowsOfMidgard
             // silently.
             if (_unknownWarned.Count < UnknownWarnCap && _unknownWarned.Add(name))
             {
-                (ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource)?.LogWarning(
+                ShadowsOfMidgard.Log?.LogWarning(
                     "[SoM][ProfileTable] a creature names the AI profile '" + name + "', which is not registered. " +
                     "Falling back to '" + DefaultName + "'. Known profiles: " + string.Join(", ", Names()) + ". " +
                     "This is reported once per distinct name.");
                 if (_unknownWarned.Count == UnknownWarnCap)
                 {
-                    (ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource)?.LogWarning(
+                    ShadowsOfMidgard.Log?.LogWarning(
                         $"[SoM][ProfileTable] {UnknownWarnCap} distinct unknown profile names seen; " +
                         "further unknown names will be silently defaulted. Something is writing generated strings into the SoM_Profile key.");
                 }
@@ -348,7 +348,7 @@ namespace ShadowsOfMidgard
 
             // Without a logger, the message is kept with its severity so Flush can replay it at
             // the same level.
-            var log = ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource;
+            var log = ShadowsOfMidgard.Log;
             if (log != null)
             {
                 if (error)
@@ -385,7 +385,7 @@ namespace ShadowsOfMidgard
             {
                 return;
             }
-            var log = ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource;
+            var log = ShadowsOfMidgard.Log;
             if (log == null)
             {
                 return;

@@ -417,7 +417,7 @@ namespace ShadowsOfMidgard
         {
             if (_reported.Add(site))
             {
-                (ShadowsOfMidgard.Log as BepInEx.Logging.ManualLogSource)?.LogError(
+                ShadowsOfMidgard.Log?.LogError(
                     $"[SoM] Exception in {site} (further occurrences suppressed) - falling back to default directives: {ex}");
             }
         }

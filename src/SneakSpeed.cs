@@ -302,7 +302,7 @@ namespace ShadowsOfMidgard
                 // A stale positive reading may not hold a swing back.
                 if (!Budget.PositiveIsTrustworthy(in trk, UnityEngine.Time.time)) return true;
                 // At Alerted or any later state the swing is allowed.
-                if ((int)trk.State >= (int)VanillaAlertness.Alerted) return true;
+                if (trk.State >= VanillaAlertness.Alerted) return true;
 
                 StealthDebugger.LogCombatBlock(cs.Creature, "track below Alerted");
                 // The only veto: measured, trustworthy, and below Alerted.
