@@ -167,26 +167,24 @@ namespace ShadowsOfMidgard
             string prefabName = go.name;
             if (string.IsNullOrEmpty(prefabName)) return false;
 
-            // Holds the same reference as shared above.
-            ItemDrop.ItemData.SharedData liveShared = drop.m_itemData.m_shared;
             // Counted before the refresh or derive branch, so this totals every equipable item,
             // not only the newly derived ones.
             catalogued++;
 
             // An existing record is only refreshed, unless a full rebuild re-derives it; protected records survive a rebuild.
             if (ArmorDataStore.GetRecord(prefabName) != null && !(forced && !ArmorDataStore.IsProtected(prefabName)))
-                return ArmorDataStore.Refresh(prefabName, liveShared.m_name, liveShared.m_armor);
+                return ArmorDataStore.Refresh(prefabName, shared.m_name, shared.m_armor);
 
-            ArmorProfile profile = Derive(prefabName, liveShared);
+            ArmorProfile profile = Derive(prefabName, shared);
             derived++;
 
             if (SOMConfig.DebugVision != null && SOMConfig.DebugVision.Value)
                 ShadowsOfMidgard.Log?.LogInfo(
                     $"[SoM] Classified '{prefabName}': {profile.Weight}/{profile.Material}" +
                     (profile.HasCamoTag ? $" camo:{profile.CamoKeyword}" : string.Empty) +
-                    $" (armor={liveShared.m_armor:F0})");
+                    $" (armor={shared.m_armor:F0})");
 
-            return ArmorDataStore.Upsert(prefabName, liveShared.m_name, liveShared.m_armor, profile);
+            return ArmorDataStore.Upsert(prefabName, shared.m_name, shared.m_armor, profile);
         }
 
         /// <summary>

@@ -783,8 +783,7 @@ namespace ShadowsOfMidgard
             trk.CanSee = false;
             trk.CanHear = false;
             trk.SensingConfidence = 0f;
-            Directives d = dir;
-            trk.Detection = SensingMath.Clamp01(trk.Detection - d.DetectionDecay(cfg.DetectionDecay) * dt);
+            trk.Detection = SensingMath.Clamp01(trk.Detection - dir.DetectionDecay(cfg.DetectionDecay) * dt);
             trk.TimeSinceSeen += dt;
             trk.HadLos = false;
             r.Detection = trk.Detection;

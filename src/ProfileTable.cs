@@ -753,8 +753,7 @@ namespace ShadowsOfMidgard
                     // Only static int fields whose names start with "s_" are treated as base-game
                     // key hashes.
                     if (f.FieldType != typeof(int) || !f.Name.StartsWith("s_")) continue;
-                    var val = f.GetValue(null);
-                    if (val is int h) vanilla[h] = f.Name;
+                    if (f.GetValue(null) is int h) vanilla[h] = f.Name;
                 }
 
                 int hits = 0;

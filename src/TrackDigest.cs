@@ -340,8 +340,7 @@ namespace ShadowsOfMidgard
         /// <summary>Convenience overload that resolves the ZDO from a <see cref="Character"/>.</summary>
         public static int ReadAck(Character c)
         {
-            ZDO z = ZdoOf(c);
-            return ReadAck(z);
+            return ReadAck(ZdoOf(c));
         }
 
         /// <summary>
