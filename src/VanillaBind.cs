@@ -214,21 +214,21 @@ namespace ShadowsOfMidgard
             Method(BaseAI_Alert, typeof(BaseAI), "Alert", Type.EmptyTypes, typeof(void), false, BindImpact.Fatal,
                 "no way to raise real alert state. SoM will not fall back to faking IsAlerted() - that was v1's central defect: it neutered Alert() for every other caller, including other mods. Patch layer does not install");
             Method(BaseAI_SetAlerted, typeof(BaseAI), "SetAlerted", new Type[] { typeof(bool) }, typeof(void), false, BindImpact.Fatal,
-                "no de-alert path. SoM could escalate creatures but never de-escalate them, leaving them pinned at Alerted - permanently more perception than vanilla (rule 8). Patch layer does not install");
+                "no de-alert path. SoM could escalate creatures but never de-escalate them, leaving them pinned at Alerted - permanently more perception than vanilla. Patch layer does not install");
             Method(BaseAI_IsAlerted, typeof(BaseAI), "IsAlerted", Type.EmptyTypes, typeof(bool), false, BindImpact.Fatal,
                 "alert state unreadable, so the alert driver cannot debounce and the brain loses its coarsest input. Patch layer does not install");
 
             // ---------- line of sight
             Field(BaseAI_ViewBlockMask, typeof(BaseAI), "m_viewBlockMask", typeof(int), true, BindImpact.Fatal,
-                "SoM's LOS cast cannot be proven to use the same mask as vanilla's (L4617). A mask short by one layer means SoM sees through occluders vanilla stops at - more perception than vanilla (rule 8). Patch layer does not install");
+                "SoM's LOS cast cannot be proven to use the same mask as vanilla's. A mask short by one layer means SoM sees through occluders vanilla stops at - more perception than vanilla. Patch layer does not install");
             Field(Character_Eye, typeof(Character), "m_eye", typeof(Transform), false, BindImpact.Fatal,
-                "LOS endpoint unavailable; SoM cannot reproduce vanilla's ray (L4615). Patch layer does not install");
+                "LOS endpoint unavailable; SoM cannot reproduce vanilla's ray. Patch layer does not install");
             // IsCrouching decides the whole endpoint (eye or centre point), so SoM binds the real
             // method rather than reading a crouch flag of its own.
             Method(Character_IsCrouching, typeof(Character), "IsCrouching", Type.EmptyTypes, typeof(bool), false, BindImpact.Fatal,
-                "cannot choose between the eye and centre endpoints the way vanilla does (L4615), so SoM and vanilla would disagree about identical geometry. Patch layer does not install");
+                "cannot choose between the eye and centre endpoints the way vanilla does, so SoM and vanilla would disagree about identical geometry. Patch layer does not install");
             Method(Character_GetCenterPoint, typeof(Character), "GetCenterPoint", Type.EmptyTypes, typeof(Vector3), false, BindImpact.Fatal,
-                "crouched LOS endpoint unavailable (L4615). Patch layer does not install");
+                "crouched LOS endpoint unavailable. Patch layer does not install");
 
             // ---------- mist
             Method(ParticleMist_IsMistBlocked, typeof(ParticleMist), "IsMistBlocked",
@@ -255,11 +255,11 @@ namespace ShadowsOfMidgard
             Method(AnimalAI_UpdateAI, typeof(AnimalAI), "UpdateAI", new Type[] { typeof(float) }, typeof(bool), false, BindImpact.FeatureOff,
                 "the animal act patch has nothing to attach to. Animals still get SoM's sensing through the BaseAI prefixes; only the immediate target drop is lost");
             Field(Character_OnDamagedDelegate, typeof(Character), "m_onDamaged", typeof(Action<float, Character>), false, BindImpact.FeatureOff,
-                "SoM never learns a creature was hit; escalation on damage is lost and the brain runs on sensing alone. Strictly less perception, so no rule-8 exposure");
+                "SoM never learns a creature was hit; escalation on damage is lost and the brain runs on sensing alone. Strictly less perception");
 
             // ---------- player identity / roster
             Method(Player_GetPlayerID, typeof(Player), "GetPlayerID", Type.EmptyTypes, typeof(long), false, BindImpact.Fatal,
-                "no stable player identity. ZDOID is not a substitute - it changes on every respawn (facts §1.6), so tracks would orphan on death and the digest would encode a key that means nothing next life. Patch layer does not install");
+                "no stable player identity. ZDOID is not a substitute - it changes on every respawn, so tracks would orphan on death and the digest would encode a key that means nothing next life. Patch layer does not install");
             Method(Player_GetAllPlayers, typeof(Player), "GetAllPlayers", Type.EmptyTypes, typeof(List<Player>), true, BindImpact.FeatureOff,
                 "player roster falls back to ZNet.GetAllCharacterZDOS(), which gives replicated ZDOs instead of loaded instances - enough for identity, position, stealth and noise, all of which are ZDO-backed");
             Method(ZNet_GetAllCharacterZDOS, typeof(ZNet), "GetAllCharacterZDOS", Type.EmptyTypes, typeof(List<ZDO>), false, BindImpact.FeatureOff,
@@ -269,9 +269,9 @@ namespace ShadowsOfMidgard
             Method(MonsterAI_UpdateTarget, typeof(MonsterAI), "UpdateTarget",
                 new Type[] { typeof(Humanoid), typeof(float), typeof(bool).MakeByRefType(), typeof(bool).MakeByRefType() },
                 typeof(void), false, BindImpact.Advisory,
-                "SoM does not patch it (the plan forbids it - private, four params, two outs). Its absence means the 20 Hz target loop has been restructured, which invalidates SoM's cost model and the premise that \"falling through to vanilla\" is expensive rather than free (facts §2.8). Nothing switches off");
+                "SoM does not patch it (private, four params, two outs). Its absence means the 20 Hz target loop has been restructured, which invalidates SoM's cost model and the premise that \"falling through to vanilla\" is expensive rather than free. Nothing switches off");
             Method(BaseAI_FindEnemy, typeof(BaseAI), "FindEnemy", Type.EmptyTypes, typeof(Character), false, BindImpact.Advisory,
-                "SoM does not patch it. It is the sole reason the instance CanSenseTarget patch reaches target acquisition at all (L5206); if it is gone, that patch still installs but may no longer influence which creature a monster picks. Nothing switches off");
+                "SoM does not patch it. It is the sole reason the instance CanSenseTarget patch reaches target acquisition at all; if it is gone, that patch still installs but may no longer influence which creature a monster picks. Nothing switches off");
         }
 
         // -------- registration helpers
