@@ -373,7 +373,7 @@ namespace ShadowsOfMidgard
 
             // Before probing has finished, the read is attempted anyway. After a probe that found
             // the member missing, it is skipped.
-            if (VanillaBind.Probed && !VanillaBind.Ok("BaseAI.BaseAIInstances [static property]"))
+            if (VanillaBind.Probed && !VanillaBind.Ok(VanillaBind.BaseAI_BaseAIInstances))
             {
                 return null;
             }

@@ -245,7 +245,7 @@ namespace ShadowsOfMidgard
             Vector3          lastKnown = Vector3.zero;
             // With no track, TimeSinceSeen reads an hour rather than zero, so a creature that
             // never saw anyone does not look as if it just did.
-            float            timeSince = 3600f;
+            float            timeSince = Track.NeverSeen;
             bool             canSee    = false;
             bool             canHear   = false;
             bool             canSense  = false;

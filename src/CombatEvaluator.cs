@@ -46,7 +46,7 @@ namespace ShadowsOfMidgard
                 decision.Combat.ShouldAttack = true;
                 decision.Combat.OptimalAttackRange = EngagedAttackRange;
                 decision.Combat.ShouldKeepDistance = false;
-                decision.Combat.AggressionLevel = 1.0f;
+                decision.Combat.AggressionLevel = EngagedAggression;
                 // With the 0.5 threshold, a creature at 40% health defends and one at exactly 50%
                 // does not.
                 decision.Combat.FavorDefense = selfHealthPercent < HEALTH_LOW_THRESHOLD;
@@ -59,9 +59,9 @@ namespace ShadowsOfMidgard
                 decision.Combat.ShouldAttack = true;
                 decision.Combat.OptimalAttackRange = AlertedAttackRange;
                 decision.Combat.ShouldKeepDistance = true;
-                decision.Combat.AggressionLevel = 0.7f;
+                decision.Combat.AggressionLevel = AlertedAggression;
                 decision.Combat.FavorDefense = true;
-                decision.Combat.DamageThreshold = 0.5f;
+                decision.Combat.DamageThreshold = HEALTH_LOW_THRESHOLD;
                 decision.TargetPriority = TargetPriority.Confirmed;
                 decision.ShouldPursue = true;
             }
@@ -70,7 +70,7 @@ namespace ShadowsOfMidgard
                 // The Suspicious row is reached whether or not the creature flees, and it leaves
                 // the attack range at 0 from the reset above.
                 decision.Combat.ShouldAttack = false;
-                decision.Combat.AggressionLevel = 0.3f;
+                decision.Combat.AggressionLevel = SuspiciousAggression;
                 decision.Combat.FavorDefense = false;
                 decision.TargetPriority = TargetPriority.Secondary;
                 decision.ShouldPursue = false;

@@ -27,6 +27,6 @@ public struct DigestTrack
     {
         PlayerId = 0, Detection = 0, State = VanillaAlertness.Unaware,
         CanSee = false, CanHear = false,
-        HadLos = false, HasEverSeen = false, TimeSinceSeen = 3600f, Valid = false,
+        HadLos = false, HasEverSeen = false, TimeSinceSeen = Track.NeverSeen, Valid = false,
     };
 }

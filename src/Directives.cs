@@ -159,7 +159,7 @@ public struct Directives
     {
         var inv = CultureInfo.InvariantCulture;
         AIProfile p = SafeProfile;
-        return $"som={2.ToString(inv)};src={SourceTag(Source)};" +
+        return $"som={SoMKeys.ContractVersion.ToString(inv)};src={SourceTag(Source)};" +
                $"brain={(Exempt ? "off" : "on")};exempt={(Exempt ? "1" : "0")};" +
                $"profile={p.Name};forcealert={(ForceAlert ? "1" : "0")};" +
                $"los={(IgnoreLoS ? "ignore" : "cast")};sensemul={SafeMul.ToString("0.00", inv)};" +

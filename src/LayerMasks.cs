@@ -59,7 +59,7 @@ namespace ShadowsOfMidgard
             // Vanilla is read only if the capability probe has not run yet, or has approved the
             // field. After one failed read it is never tried again.
             if (!_readFailed &&
-                (!VanillaBind.Probed || VanillaBind.Ok("BaseAI.m_viewBlockMask [static field]")))
+                (!VanillaBind.Probed || VanillaBind.Ok(VanillaBind.BaseAI_ViewBlockMask)))
             {
                 try { vanilla = ReadVanillaViewBlockMask(); }
                 catch (System.Exception ex)

@@ -323,7 +323,7 @@ public static class MetricsExport
         sb.Append("{\n");
         sb.Append("    \"generated_at\": \"").Append(generatedAtUtc).Append("\",\n");
         sb.Append("    \"source\": \"").Append("Shadows of Midgard").Append(' ')
-          .Append("2.0.9").Append("\",\n");
+          .Append(SoMBuild.Version).Append("\",\n");
         sb.Append("    \"schema_version\": 1,\n");
         sb.Append("    \"intervals\": { \"write_seconds\": ")
           .Append(WriteIntervalSeconds.ToString(CultureInfo.InvariantCulture)).Append(" },\n");

@@ -54,7 +54,7 @@ namespace ShadowsOfMidgard
                 if (t.LastEvalTime <= 0f) return;
 
                 // Last measurement is too old to act on; vanilla keeps the target.
-                if (Time.time - t.LastEvalTime > 1.5f) { Declined++; return; }
+                if (Time.time - t.LastEvalTime > Budget.AnswerExpirySeconds) { Declined++; return; }
 
                 // Any current sense, detection or raised rung → vanilla's target stands.
                 if (t.CanSee || t.CanHear)          { Declined++; return; }

@@ -349,7 +349,7 @@ namespace ShadowsOfMidgard
             SetHiding(0f, 0f, 0f, 0f);
             SetCamo(0f, 0f, 0f);
             // Biome 0 and cache times of 0 mark the biome and vegetation caches as never filled.
-            SetBiome((Heightmap.Biome)0, 0f);
+            SetBiome(Heightmap.Biome.None, 0f);
             SetVegetation(0, 0, 0f);
             // A LastSenseTime of 0 is what makes SensesValid false.
             LastSenseTime = 0f;

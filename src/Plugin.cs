@@ -1051,7 +1051,7 @@ namespace ShadowsOfMidgard
 
             ShadowsOfMidgard.Log?.LogWarning(
                 string.Format("[SoM/VegetationSampler] overlap query for player {0} filled its ", _lastTruncatedPlayerId) +
-                string.Format("{0}-collider buffer, so bush={1} grass={2} are LOWER BOUNDS, not ", 128, bush, grass) +
+                string.Format("{0}-collider buffer, so bush={1} grass={2} are LOWER BOUNDS, not ", Pools.ColliderBufferSize, bush, grass) +
                 string.Format("counts - any foliage the query did not get to write is missing from them. {0} ", _truncatedSamples) +
                 "sample(s) so far this session. The under-count can only reduce the player's concealment, " +
                 "never inflate it, so this is safe rather than exploitable; but if it persists, the counts are measuring " +

@@ -159,18 +159,18 @@ namespace ShadowsOfMidgard
                 return;
             }
 
-            TrackTable rented = table;
+            TrackTable returned = table;
             table = null;
 
             // Clear BEFORE the free-list insert. A handle still reachable past this
             // point (caller keeps a copy) would otherwise read the next borrower's tracks as its own.
-            rented.Clear();
+            returned.Clear();
 
             // The table is cleared before this check, so even a rejected double return leaves it
             // empty.
             for (int i = 0; i < _tableFree.Count; i++)
             {
-                if (ReferenceEquals(_tableFree[i], rented))
+                if (ReferenceEquals(_tableFree[i], returned))
                 {
                     if (!_warnedTableDoubleReturn)
                     {
@@ -186,7 +186,7 @@ namespace ShadowsOfMidgard
             // Returns beyond the cap of 64 are dropped for the garbage collector.
             if (_tableFree.Count < MaxRetainedTables)
             {
-                _tableFree.Add(rented);
+                _tableFree.Add(returned);
             }
         }
 
@@ -218,7 +218,7 @@ namespace ShadowsOfMidgard
             /// <summary>
             /// Each closed type T gets its own static free list, capped at MaxRetained (8).
             /// </summary>
-            private static readonly List<List<T>> _free = new List<List<T>>(8);
+            private static readonly List<List<T>> _free = new List<List<T>>(MaxRetained);
             private const int MaxRetained = 8;
 
             // Same double-return guard as Pools.ReturnColliders.

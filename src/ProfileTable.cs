@@ -248,7 +248,7 @@ namespace ShadowsOfMidgard
         private const int ReportCap = 64;
 
         public static int GetContractVersion() => ContractVersion;
-        public static string GetModVersion() => "2.0.9";
+        public static string GetModVersion() => SoMBuild.Version;
         public static bool IsPresent() => true;
         public static bool IsActive() => Runtime.Active;
         public static bool IsDegraded() => Runtime.Degraded;
@@ -384,7 +384,7 @@ namespace ShadowsOfMidgard
             // The out values are assigned before anything can throw, and assigned again in the
             // catch block, so a partially filled result is never returned. 3600 is the
             // time-since-seen given when there is no track.
-            detection = 0f; alertness = 0; canSee = false; canHear = false; timeSinceSeen = 3600f;
+            detection = 0f; alertness = 0; canSee = false; canHear = false; timeSinceSeen = Track.NeverSeen;
             try
             {
                 if (!TrackDigest.TryResolveTrack(c, playerId, out var t)) return false;
@@ -398,7 +398,7 @@ namespace ShadowsOfMidgard
             catch (Exception ex)
             {
                 ReportOnce("SoMInterop.TryGetTrack", ex);
-                detection = 0f; alertness = 0; canSee = false; canHear = false; timeSinceSeen = 3600f;
+                detection = 0f; alertness = 0; canSee = false; canHear = false; timeSinceSeen = Track.NeverSeen;
                 return false;
             }
         }

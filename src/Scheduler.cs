@@ -277,7 +277,7 @@ namespace ShadowsOfMidgard
             if (!cs.Drivable)
             {
                 // Creatures that are not drivable are parked at tier 3 and skip everything below.
-                cs.Tier = 3;
+                cs.Tier = Budget.TierDormant;
                 return;
             }
 
@@ -302,7 +302,7 @@ namespace ShadowsOfMidgard
             {
                 // Exempt creatures also go to tier 3, without evaluation or expiry. They still
                 // publish: the digest carries the brain-off bit and the interop acknowledgement.
-                cs.Tier = 3;
+                cs.Tier = Budget.TierDormant;
                 Publish?.Invoke(cs, in dir, now);
                 return;
             }
@@ -322,7 +322,7 @@ namespace ShadowsOfMidgard
             // evaluations. Otherwise the wait is the tier's cadence.
             float cadence = (tracks != null && !tracks.IsEmpty)
                 ? Budget.CadenceFor(tier)
-                : 1.5f;
+                : Budget.IdleCadence;
 
             // Before the cadence allows a new evaluation, only the age-based expiry of retained
             // answers runs.
@@ -420,7 +420,7 @@ namespace ShadowsOfMidgard
 
             // The admission radius is 15% larger than the sanitised reach. For example, a reach of
             // 40 gives 46, and it is compared squared as 2116.
-            float admit = Budget.SanitiseRadius(radius) * 1.15f;
+            float admit = Budget.SanitiseRadius(radius) * Budget.TrackAdmitFraction;
             float admitSqr = admit * admit;
             Vector3 eye = cs.Tf.position;
 
@@ -497,7 +497,7 @@ namespace ShadowsOfMidgard
                     // A first evaluation (LastEvalTime 0) gives dt 0, and a 2 s gap is capped at
                     // 0.5. A NaN or negative gap becomes 0.
                     if (float.IsNaN(dt) || dt < 0f) dt = 0f;
-                    else if (dt > 0.5f) dt = 0.5f;
+                    else if (dt > StealthBrain.MaxEvalTimestep) dt = StealthBrain.MaxEvalTimestep;
 
                     // The previous answers are captured before evaluation so that the metrics can
                     // detect changes.

@@ -315,7 +315,7 @@ namespace ShadowsOfMidgard
             AIProfile p = SafeProfile;
             // Builds a semicolon-separated key=value line with invariant-culture numbers; age is
             // measured against Time.time and shows n/a until Resolved.
-            return "som=" + 2.ToString(ci)
+            return "som=" + SoMKeys.ContractVersion.ToString(ci)
                    + ";src=" + SourceTag(Source)
                    + ";brain=" + (Exempt ? "off" : "on")
                    + ";exempt=" + (Exempt ? "1" : "0")

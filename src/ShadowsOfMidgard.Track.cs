@@ -105,7 +105,7 @@ namespace ShadowsOfMidgard
         public void RaiseTo(VanillaAlertness rung, float detection, Vector3 at, float now)
         {
             if (Detection < detection) Detection = detection;
-            if ((int)State < (int)rung) EnterState(rung);
+            if (State < rung) EnterState(rung);
             LastKnownPosition = at;
             TimeSinceSeen = 0f;
             LastSeenTime = now;
@@ -305,7 +305,7 @@ namespace ShadowsOfMidgard
         {
             var best = VanillaAlertness.Unaware;
             for (int i = 0; i < _count; i++)
-                if ((int)_tracks[i].State > (int)best) best = _tracks[i].State;
+                if (_tracks[i].State > best) best = _tracks[i].State;
             return best;
         }
     }

@@ -273,7 +273,7 @@ namespace ShadowsOfMidgard
             {
                 case VanillaAlertness.Unaware: return "Unaware - idle";
                 case VanillaAlertness.Suspicious: return d.CanHear ? "Suspicious - heard sound" : "Suspicious - investigating";
-                // The wording follows CanSee, while DetermineAction picks Chase from CanSense; the
+                // The wording follows CanSee, while DetermineAction picks Pursue from CanSense; the
                 // two can disagree.
                 case VanillaAlertness.Alerted: return d.CanSee ? "Alerted - pursuing" : "Alerted - searching";
                 case VanillaAlertness.Engaged: return d.GroupBehavior.CallForHelp ? "Engaged - calling allies" : "Engaged - attacking";

@@ -137,7 +137,7 @@ public static class StealthMetrics
         // within that range, adds nothing.
         bool risingAlert = wasState < VanillaAlertness.Alerted
                            && trk.State >= VanillaAlertness.Alerted;
-        // A jump straight from below Alerted to Attacking counts as both an alert and an
+        // A jump straight from below Alerted to Engaged counts as both an alert and an
         // engagement.
         bool risingEngage = wasState < VanillaAlertness.Engaged
                             && trk.State >= VanillaAlertness.Engaged;
@@ -267,7 +267,7 @@ public static class StealthMetrics
     {
         // Example: 12.34 s times 10 becomes 123 tenths. The fraction is truncated, and values are
         // clamped to the range 0 through uint.MaxValue.
-        float scaled = value * PublishIntervalSeconds;
+        float scaled = value * 10f;
         if (scaled <= 0f)
         {
             return 0u;

@@ -305,7 +305,7 @@ namespace ShadowsOfMidgard
         static float DequantiseAge(byte b)
         {
             // 255 means never seen.
-            return b == NeverSeenCode ? 3600f : b * TimeSinceSeenQuantum;
+            return b == NeverSeenCode ? Track.NeverSeen : b * TimeSinceSeenQuantum;
         }
 
         static bool SameBytes(byte[] a, byte[] b, int length)
